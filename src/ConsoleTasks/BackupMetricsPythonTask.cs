@@ -1,0 +1,183 @@
+using AngleSharp;
+using AngleSharp.Dom;
+using AngleSharp.Html.Parser;
+using consoletasks.Model.MarketDataBase.ParameterModel.AIToolkit;
+using Microsoft.SqlServer.Management.Smo;
+using Python.Runtime;
+using IXREVIKINC.Toolkit.Data;
+using IXREVIKINC.Toolkit.Std;
+using System.Text.Json;
+using TwitchLib.Api.Auth;
+
+namespace consoletasks;
+
+internal class BackupDatabaseTask : ITask
+{
+    public async Task RunAsync(string parameter)
+    {
+        // The parameter is Base64-encoded JSON describing the database to back up.
+        var config = parameter.FromBase64().FromJSONObject<BackupDatabaseConfig>();
+        var task = new BackupDatabaseTaskBase();
+        task.DatabaseName = config.DatabaseName;
+        task.TargetRuntimeConfigID = config.TargetRuntimeConfigID;
+        task.ConnectionString = config.ConnectionString;
+        // Runs twice on one instance: first a schema-only dacpac, then a full bacpac; each run
+        // uploads and deletes its own file.
+        task.Format = "dacpac";
+        await task.RunAsync(null);
+        task.Format = "bacpac";
+        await task.RunAsync(null);
+    }
+}
+
+internal class BackupDatabaseConfig
+{
+    public string DatabaseName { get; set; }
+
+    public string TargetRuntimeConfigID { get; set; }
+
+    public string ConnectionString { get; set; }
+}
+
+internal class BackupDatabaseTaskBase : ITask
+{
+    public string? Format { get; set; }
+
+    public string sqlserver { get; set; } =
+        "https://download.microsoft.com/download/c/4/4/c44fb3d0-8845-428f-be30-795f39b6834c/sqlpackage-win7-x64-en-US-15.0.5164.1.zip";
+
+    public string DatabaseName { get; set; }
+
+    public string TargetRuntimeConfigID { get; set; }
+
+    public string ConnectionString { get; set; }
+
+    public async Task RunAsync(string? a)
+    {
+        // FileInfo is used only to take the archive file name from the end of the URL.
+        var sqlpackage = new FileInfo(sqlserver);
+        var tempFolder = Path.GetTempPath();
+        var subfolder = Path.GetFileNameWithoutExtension(sqlpackage.Name);
+        var fileName = Path.Combine(tempFolder, sqlpackage.Name);
+        var folderName = Path.Combine(tempFolder, subfolder);
+        var exepath = Path.Combine(folderName, "sqlpackage.exe");
+        // On Linux the tool is expected at a fixed path and is never downloaded.
+        if (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform
+                .Linux))
+        {
+            exepath = "/root/.claude/sqlpackage-linux-x64/sqlpackage";
+        }
+        else
+        {
+            // The archive is fetched and unpacked only when the executable is absent, so later
+            // runs reuse the extracted copy.
+            if (!File.Exists(exepath))
+            {
+                Utils.GetWebClient().DownloadFile(sqlserver, fileName);
+
+                if (!Directory.Exists(folderName)) Directory.CreateDirectory(folderName);
+
+                System.IO.Compression.ZipFile
+                    .ExtractToDirectory(fileName, folderName);
+            }
+        }
+
+        var backpac = Path.Combine(tempFolder, $"{DatabaseName}.{Format}");
+        // Removes any leftover package so the tool writes a fresh file.
+        if (File.Exists(backpac)) File.Delete(backpac);
+        {
+            var startInfo = new System.Diagnostics.ProcessStartInfo(exepath) { UseShellExecute = false };
+            startInfo.ArgumentList.Add($"/TargetFile:{backpac}");
+            // dacpac uses Extract (schema), any other format uses Export (schema and data).
+            startInfo.ArgumentList.Add(Format == "dacpac" ? "/Action:Extract" : "/Action:Export");
+            startInfo.ArgumentList.Add($"/SourceConnectionString:{ConnectionString}");
+            if (Format == "dacpac")
+                startInfo.ArgumentList.Add("/p:ExtractAllTableData=False");
+            var process = System.Diagnostics.Process.Start(startInfo);
+            // The exit code is not checked; upload proceeds whatever the tool returned.
+            process.WaitForExit();
+        }
+
+        await new FolderOneDriveUploaderTask
+        {
+            SourceFolder = backpac,
+            SkipMediaIndex = true,
+            TargetRuntimeConfigID = TargetRuntimeConfigID,
+            TargetFolder = "Database/IXREVIK"
+        }.RunAsync(null);
+        // Deletes the local package after upload so temp space is not kept.
+        if (File.Exists(backpac)) File.Delete(backpac);
+    }
+}
+
+internal class UploadArtifactTaskBase : ITask
+{
+    public string? ArtifactFolder { get; set; }
+
+    public string? TargetRuntimeConfigID { get; set; }
+
+    public bool SkipMediaIndex { get; set; }
+
+    public async Task RunAsync(string a)
+    {
+        await new FolderOneDriveUploaderTask()
+        {
+            SourceFolder = ArtifactFolder,
+            SkipMediaIndex = SkipMediaIndex,
+            TargetFolder = TargetFolder,
+            TargetRuntimeConfigID = TargetRuntimeConfigID,
+        }.RunAsync(null);
+        return;
+    }
+
+
+    /// <summary>
+    /// Default destination folder when a caller sets none.
+    /// </summary>
+    public string TargetFolder { get; set; } = "artifacts";
+}
+
+internal class UploadYoutubeChannelVideoTask : ITask
+{
+    public bool SkipMediaIndex { get; set; }
+    public string TargetFolder { get; set; }
+    public string ArtifactFolder { get; set; }
+    public string TargetRuntimeConfigID { get; set; }
+
+    public async Task RunAsync(string a)
+    {
+        await new UploadArtifactTaskBase()
+        {
+            TargetFolder = TargetFolder,
+            SkipMediaIndex = SkipMediaIndex,
+            ArtifactFolder = ArtifactFolder,
+            TargetRuntimeConfigID = TargetRuntimeConfigID,
+        }.RunAsync(null);
+        return;
+    }
+}
+
+internal class UploadArtifactTask : ITask
+{
+    public string ArtifactFolder { get; set; }
+
+    public string TargetRuntimeConfigID { get; set; }
+
+    public async Task RunAsync(string parameter)
+    {
+        await new UploadArtifactTaskBase
+        {
+            ArtifactFolder = parameter.Split(',').Last(),
+            TargetRuntimeConfigID = parameter.Split(',').First(),
+            SkipMediaIndex = true
+        }.RunAsync(null);
+        return;
+    }
+}
+
+internal class DebugTask : ITask
+{
+    public async Task RunAsync(string parameter)
+    {
+    }
+}

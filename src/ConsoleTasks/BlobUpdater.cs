@@ -1,0 +1,37 @@
+namespace consoletasks;
+
+/// <summary>
+/// Logs upload progress once for each whole-percent step, rather than on every callback.
+/// </summary>
+public class BlobUpdater : IProgress<long>
+{
+    readonly long _size;
+    long _lastSize;
+    public BlobUpdater(long size)
+    {
+        _size = size;
+    }
+
+
+    public void Report(long value)
+    {
+        // A size of zero would divide by zero, so nothing is reported.
+        if (_size == 0)
+        {
+            return;
+        }
+
+        // Example: 512 of 2048 bytes gives 25.
+        long progress = (long)((double)value / _size * 100);
+
+        if (_lastSize != progress)
+        {
+            _lastSize = progress;
+
+            Utils.Log($"{value} / {_size}");
+
+            // Integer division, so this passes 0 until value reaches _size and 1 at completion.
+            Utils.Progress(value / _size);
+        }
+    }
+}

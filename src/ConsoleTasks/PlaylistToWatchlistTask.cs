@@ -1,0 +1,82 @@
+using bosxixi.ScorpioPlayer.Core.IMDb;
+using bosxixi.ScorpioPlayer.Core.OneDrive;
+using bosxixi.Toolkit14;
+using Humanizer;
+using MoviesFinder;
+
+namespace consoletasks
+{
+    [Obsolete]
+    class PlaylistToWatchlistTask : ITask
+    {
+        private IGlobalCache _cache = new GCPGlobalCache();
+        public async Task RunAsync(string parameter)
+        {
+            string cacheKey = default;
+            // The decoded parameter is "login password"; the first and last space-separated words
+            // are used.
+            var param = parameter.FromBase64();
+            var email = await SPScraperService.SPIMDbService.TryGetPlayTorrioIMDbAccountAsync();
+
+            int index = default;
+                
+            if (email != null)
+            {
+                cacheKey = $"StatsPlaylistToWatchlistTask_{email.ToBase64()}";
+
+                try
+                {
+                    // A 30-minute marker keyed by the base64 of the account email; the finally
+                    // block removes it however the run ends.
+                    await _cache.SetStringAsync(cacheKey,"0", TimeSpan.FromMinutes(30));
+
+                    var s = new SPIMDbService();
+                    var session = await s.LogInAsync(param.Split(" ").First(), param.Split(" ").Last());
+
+                    if (session != null)
+                    {
+                        var t = await Utils.GetIndexAsync("SMF_MoviesPlaylist");
+                        var x = await s.GetHomePageAsync(session!, 0, true, 1);
+                        foreach (var tt in t)
+                        {
+                            var val = tt?.Value;
+                            if (val != null)
+                            {
+                                var arr = val.Split(',');
+                                foreach (var imdbId in arr)
+                                {
+                                    var tr = await IMDbService.TryGetTitleRatingByIdAsync(imdbId);
+                                    // Titles rated under 5, titles already on the watchlist, and
+                                    // runs whose home page has no MyWatchlist entry are skipped.
+                                    var a = x.List.FirstOrDefault(c => c.Id == "MyWatchlist")?.Value;
+                                        
+                                    if (tr?.AverageRating < 5 || a == null || a.Contains(imdbId))
+                                          continue;
+                                        
+                                    // The post-increment lets about 51 titles through before
+                                    // stopping, and break leaves only the inner loop over one
+                                    // playlist entry.
+                                    if (index++ > 50)
+                                          break;
+                                           
+                                    // Progress is reported as a fraction of 50.
+                                    Utils.Progress(index / 50d);
+
+                                    await s.AddWatchlistAsync(session!, 0, imdbId!);
+                                            
+                                }
+                                       
+                            }
+                                   
+                        }
+
+                    }
+                }
+                finally
+                {
+                    await _cache.DeleteAsync(cacheKey);
+                }
+            }
+        }   
+    }
+}

@@ -1,0 +1,30 @@
+using System.Collections.Generic;
+
+namespace System;
+
+public static class ToolkitExtension
+{
+	public static string GetEnvInCaseInsensitive(this string name)
+	{
+		var cname = name.ToLower();
+		// Machine is checked before user and process, so a machine value wins even when the
+		// process overrides it.
+		foreach (var target in new[] { EnvironmentVariableTarget.Machine, EnvironmentVariableTarget.User, EnvironmentVariableTarget.Process })
+		{
+			var ienum = Environment.GetEnvironmentVariables(target);
+			var dict = new Dictionary<string, string>();
+			foreach (var key in ienum.Keys)
+			{
+				// Keys differing only by case collapse; the last one enumerated is kept.
+				dict[key.ToString().ToLower()] = key.ToString();
+			}
+
+			if (dict.TryGetValue(cname, out var ckey))
+			{
+				return ienum[ckey] as string;
+			}
+		}
+
+		return null;
+	}
+}
