@@ -1,13 +1,9 @@
 using AngleSharp;
 using AngleSharp.Dom;
 using AngleSharp.Html.Parser;
-using consoletasks.Model.MarketDataBase.ParameterModel.AIToolkit;
 using Microsoft.SqlServer.Management.Smo;
 using Python.Runtime;
-using IXREVIKINC.Toolkit.Data;
-using IXREVIKINC.Toolkit.Std;
 using System.Text.Json;
-using TwitchLib.Api.Auth;
 
 namespace consoletasks;
 

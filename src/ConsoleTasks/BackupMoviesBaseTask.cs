@@ -8,7 +8,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using dalnefen.ScorpioPlayer.Core;
 using dalnefen.Toolkit14;
-using Microsoft.Graph;
 using SMBLibrary;
 using SMBLibrary.Client;
 using static consoletasks.Utils;

@@ -4,7 +4,6 @@ using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Linq;
 using Microsoft.EntityFrameworkCore;
-using Lookup.Services;
 using dalnefen.ScorpioPlayer.Core;
 
 namespace consoletasks

@@ -1,6 +1,4 @@
-using DORTAREL.Toolkit.Std;
 using dalnefen.Toolkit14;
-using MoviesFinder;
 using System.Diagnostics;
 using System.Text.Json.Serialization;
 

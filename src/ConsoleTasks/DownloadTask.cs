@@ -1,5 +1,4 @@
-using bosxixi.ScorpioPlayer.Core;
-using bosxixi.Toolkit14;
+using dalnefen.Toolkit14;
 
 namespace consoletasks
 {
@@ -63,7 +62,7 @@ namespace consoletasks
                 if (content.IsNotEmptyItems())
                 {
                     imdbids = content.FromJSONObject<IMDbIDSizeUri[]>().Select(c => c.IMDbID).ToArray();
-                    var sorted = await bosxixi.ScorpioPlayer.Core.IMDb.IMDbService.TrySortByAsync(imdbids, "ByIMDb");
+                    var sorted = await dalnefen.ScorpioPlayer.Core.IMDb.IMDbService.TrySortByAsync(imdbids, "ByIMDb");
                     if (sorted.IsNotEmptyItems())
                     {
                         // Sorted order replaces the fetched order only when sorting returns items,

@@ -1,7 +1,5 @@
-using DORTAREL.Toolkit.Std;
 using dalnefen.Toolkit14;
 using Humanizer;
-using MoviesFinder;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.Linq;

@@ -1,6 +1,5 @@
 using Humanizer;
 using KoenZomers.OneDrive.Api;
-using DORTAREL.Toolkit.Std;
 using dalnefen.ScorpioPlayer.Core.ConsoleTasks;
 using dalnefen.Toolkit14;
 using Newtonsoft.Json.Linq;

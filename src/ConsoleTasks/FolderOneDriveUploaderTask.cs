@@ -1,4 +1,3 @@
-using bosxixi.ScorpioPlayer.Core;
 using System;
 using MoviesFinder;
 using System.Collections.Generic;
@@ -16,7 +15,7 @@ class FolderOneDriveUploaderTask : ITask
     public string? TargetFolder { get; set; } = "downloads";
     public string? TargetRuntimeConfigID { get; set; }
     public bool SkipMediaIndex { get; set; } = false;
-    private bosxixi.Toolkit14.IGlobalCache _cache = new bosxixi.Toolkit14.GCPGlobalCache();
+    private dalnefen.Toolkit14.IGlobalCache _cache = new dalnefen.Toolkit14.GCPGlobalCache();
     private class OneDriveAuth
     {
         public string? RToken { get; set; }
@@ -59,7 +58,7 @@ class FolderOneDriveUploaderTask : ITask
                     var newgr = await ("https://" + Consts.MFuncHostName + "/api/getgroup?id=" + TargetRuntimeConfigID).GetUrlStringAsync();
                     if (newgr.IsNotEmptyItems())
                     {
-                        var o14 = newgr.FromJSONObject<bosxixi.Toolkit14.SetttingsGroup>();
+                        var o14 = newgr.FromJSONObject<dalnefen.Toolkit14.SetttingsGroup>();
                         daut.ClientId = o14.RuntimeSettings["ClientId"];
                         daut.ClientSecret = o14.RuntimeSettings["ClientSecret"];
                         // The refresh token may be stored under either key spelling; if neither
@@ -112,7 +111,7 @@ class FolderOneDriveUploaderTask : ITask
                 // The index job is queued even when the path was missing and nothing was uploaded.
                 if (TargetRuntimeConfigID.IsNotEmptyItems() && SkipMediaIndex == false)
                 {
-                    await bosxixi.Toolkit14.ServiceBusService.EnqueuePOST("runmediaindex", new Dictionary<string, string>
+                    await dalnefen.Toolkit14.ServiceBusService.EnqueuePOST("runmediaindex", new Dictionary<string, string>
                     {
                         ["RuntimeConfigID"] = TargetRuntimeConfigID,
                     });

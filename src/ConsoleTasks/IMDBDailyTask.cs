@@ -1,4 +1,3 @@
-using bosxixi.ScorpioPlayer.Core;
 using IMDb;
 using Microsoft.Extensions.Logging;
 

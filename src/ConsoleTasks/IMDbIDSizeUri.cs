@@ -1,7 +1,6 @@
 using System;
 
 using System.Net.Http;
-using static MoviesFinder.Sitemap;
 namespace consoletasks
 {
     /// <summary>

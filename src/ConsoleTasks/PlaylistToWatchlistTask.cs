@@ -1,8 +1,7 @@
-using bosxixi.ScorpioPlayer.Core.IMDb;
-using bosxixi.ScorpioPlayer.Core.OneDrive;
-using bosxixi.Toolkit14;
+using dalnefen.ScorpioPlayer.Core.IMDb;
+using dalnefen.ScorpioPlayer.Core.OneDrive;
+using dalnefen.Toolkit14;
 using Humanizer;
-using MoviesFinder;
 
 namespace consoletasks
 {

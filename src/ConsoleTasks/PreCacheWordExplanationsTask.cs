@@ -1,4 +1,3 @@
-using bosxixi.ScorpioPlayer.Core;
 using Newtonsoft.Json.Linq;
 
 namespace consoletasks

@@ -3,9 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using SMBLibrary;
-using bosxixi.Toolkit14;
 using SMBLibrary.Client;
-using SystemExtension = System.SystemExtension;
 namespace consoletasks
 {
     public static class SMB2ClientPortable

@@ -1,7 +1,5 @@
-using bosxixi.ScorpioPlayer.Core;
 using System.Net.Http;
 using System.Threading.Tasks;
-using MoviesFinder;
 
 namespace consoletasks
 {
@@ -27,7 +25,7 @@ namespace consoletasks
                 using (new System.Threading.CancellationTokenSource(System.TimeSpan.FromSeconds(30)))
                 {
                     var stream = await new HttpClient() { Timeout = System.TimeSpan.FromSeconds(30) }.GetSeekableStreamAsync(realurl);
-                    var stable = bosxixi.ScorpioPlayer.Core.Extension.GetShooterHashString(stream).GetStringStableHashCode().ToString();
+                    var stable = dalnefen.ScorpioPlayer.Core.Extension.GetShooterHashString(stream).GetStringStableHashCode().ToString();
                     if (stable.IsNotEmptyItems())
                     {
                         // Once a readable link exists, any earlier missing-link marker for this

@@ -1,4 +1,3 @@
-using dalnefen.ScorpioPlayer.Core.Email;
 using dalnefen.Toolkit14.Sonarr;
 
 namespace consoletasks

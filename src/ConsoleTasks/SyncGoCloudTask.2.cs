@@ -1,7 +1,6 @@
 using System.Threading.Tasks;
 using dalnefen.Toolkit14;
 using Azure.Messaging.ServiceBus;
-using MoviesFinder;
 using static consoletasks.Utils;
 using Python.Runtime;
 

@@ -1,4 +1,3 @@
-using DORTAREL.Toolkit.Std;
 using dalnefen.Toolkit14;
 
 namespace consoletasks;

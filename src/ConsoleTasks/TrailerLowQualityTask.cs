@@ -1,4 +1,3 @@
-using DORTAREL.Toolkit.Std;
 using dalnefen.Toolkit14;
 using Humanizer;
 using System.Diagnostics;

@@ -1,4 +1,3 @@
-using dalnefen.Toolkit14.Sonarr;
 using System;
 using System.Threading.Tasks;
 

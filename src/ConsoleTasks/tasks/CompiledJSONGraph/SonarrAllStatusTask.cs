@@ -32,7 +32,7 @@ namespace consoletasks.tasks.CompiledJSONGraph
                 Utils.Log(result.ToString());
             }
 
-            JObject amsarry = (await dalnefen.LorroVex.Core.Extension.GetUrlStringAsync($"https://files.media.example/dl/files/tsv/ixrevik_utils_getmediaindexvaluebyid_GetTVShowStatusAll/0.json")).FromJSONObject<JArray>().FirstOrDefault() as JObject;
+            JObject amsarry = (await dalnefen.ScorpioPlayer.Core.Extension.GetUrlStringAsync($"https://files.media.example/dl/files/tsv/ixrevik_utils_getmediaindexvaluebyid_GetTVShowStatusAll/0.json")).FromJSONObject<JArray>().FirstOrDefault() as JObject;
             // Reads the "JSON" property of the first array element; an empty array gives null here
             // and the next line then throws.
             string amstr = amsarry.Property("JSON").Value.ToString();

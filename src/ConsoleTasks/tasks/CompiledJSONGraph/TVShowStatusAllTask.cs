@@ -1,8 +1,7 @@
 using dalnefen.Toolkit14;
-using dalnefen.Toolkit14.Sonarr;
 using Dapper;
 using Newtonsoft.Json.Linq;
-using dalnefen.LorroVex.Core.IMDb;
+using dalnefen.ScorpioPlayer.Core.IMDb;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,14 +15,14 @@ namespace consoletasks.tasks.CompiledJSONGraph
 
         public async Task RunAsync(string parameter)
         {
-            var tvseriesarray = (await dalnefen.LorroVex.Core.Extension.GetUrlStringAsync($"https://files.media.example/dl/files/tsv/ixrevik_utils_getshowseriesindexfiles_all/0.json"))
+            var tvseriesarray = (await dalnefen.ScorpioPlayer.Core.Extension.GetUrlStringAsync($"https://files.media.example/dl/files/tsv/ixrevik_utils_getshowseriesindexfiles_all/0.json"))
                 .FromJSONObject<IndexTypeFile[]>();
 
             var alltvseriesitems = await Utils.GetTVShowStatus($"http://{Consts.SPIMDbHostName}/api/AAA/GetTVShowStatus", tvseriesarray.Select(c => c.IMDbID).Distinct().ToArray(), true);
 
             // The IMDb ID order from this call breaks ties between equal progress; IDs it omits
             // get index -1 and sort first among ties.
-            List<string> sortedlist = (await dalnefen.LorroVex.Core.IMDb.IMDbService.TrySortByAsync(alltvseriesitems.Select(c => c.IMDbID).Distinct().ToArray(), "ByIMDb")).ToList();
+            List<string> sortedlist = (await dalnefen.ScorpioPlayer.Core.IMDb.IMDbService.TrySortByAsync(alltvseriesitems.Select(c => c.IMDbID).Distinct().ToArray(), "ByIMDb")).ToList();
 
             // Only available episodes count, so a series with no available episodes yields no
             // group and is never reported.
