@@ -14,7 +14,7 @@ using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Connections.Features;
 using Microsoft.AspNetCore.Server.Kestrel.Https;
 
-var dataDir = Path.GetFullPath(args[0]);
+var dataDir = S.Dir = Path.GetFullPath(args[0]);
 int httpPort = args.Length > 1 ? int.Parse(args[1]) : 8880, connectPort = args.Length > 2 ? int.Parse(args[2]) : 8881;
 
 // stores (thread-safe, in memory)
@@ -25,7 +25,9 @@ var queues = new ConcurrentDictionary<string, ConcurrentQueue<string>>();
 var agent = new ConcurrentQueue<object>();
 var calls = new ConcurrentQueue<string>();
 var agentCount = 0;
-var jsonOptions = new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+// the services of other hosts, each a class of its own file that implements IModule
+var modules = typeof(IModule).Assembly.GetTypes().Where(t => t.IsClass && typeof(IModule).IsAssignableFrom(t))
+    .Select(t => (IModule)Activator.CreateInstance(t)!).ToArray();
 
 // CA made at start, leaf certificates per host name
 using var caKey = RSA.Create(2048);
@@ -108,6 +110,8 @@ async Task<IResult> Route(HttpContext ctx, string host, int port, string path)
     var req = ctx.Request; var m = req.Method;
     string Q(string name) => req.Query[name].ToString();
     async Task<string> Body() => await new StreamReader(req.Body).ReadToEndAsync();
+    foreach (var x in modules)
+        if (await x.Route(ctx, host, port, path) is { } answer) return answer;
     switch (host, path)
     {
         case (_, "/_standin/state"):
@@ -116,9 +120,11 @@ async Task<IResult> Route(HttpContext ctx, string host, int port, string path)
                 cache = cache.Where(e => Live(e.Key)).ToDictionary(e => e.Key, e => e.Value.Value),
                 index = new SortedDictionary<string, string>(index, StringComparer.Ordinal),
                 pushed, queues, agent, calls,
+                modules = modules.ToDictionary(x => x.GetType().Name, x => x.State()),
             });
         case (_, "/_standin/reset") when m == "POST":
             cache.Clear(); index.Clear(); pushed.Clear(); queues.Clear(); agent.Clear(); calls.Clear(); agentCount = 0;
+            foreach (var x in modules) x.Reset();
             return Results.Text("true");
         case (_, "/api/getgroup"):
             return DataFile("groups", Q("id") + ".json");
@@ -185,17 +191,41 @@ bool Live(string key)
     if (cache.TryGetValue(key, out var e) && e.Expires <= DateTime.UtcNow) cache.TryRemove(KeyValuePair.Create(key, e));
     return cache.ContainsKey(key);
 }
-IResult DataFile(string folder, string rel)
-{
-    var file = Path.Join(dataDir, folder, rel);
-    if (!File.Exists(file)) return Results.NotFound();
-    var type = Path.GetExtension(file) switch { ".html" => "text/html", ".json" => "application/json", _ => "application/octet-stream" };
-    return Results.Bytes(File.ReadAllBytes(file), type);
-}
-IEnumerable<JsonNode?> Titles()
-{
-    var file = Path.Join(dataDir, "imdb", "titles.json");
-    return File.Exists(file) ? JsonNode.Parse(File.ReadAllText(file))!.AsArray() : [];
-}
+IResult DataFile(string folder, string rel) => S.DataFile(folder, rel);
+IEnumerable<JsonNode?> Titles() => S.Titles();
 static bool Same(JsonNode? node, string text) => string.Equals((string?)node, text.Trim(), StringComparison.OrdinalIgnoreCase);
-IResult Json(object value) => Results.Text(JsonSerializer.Serialize(value, jsonOptions), "application/json");
+IResult Json(object value) => S.Json(value);
+
+/// <summary>The service of some hosts: answers a request it serves (null otherwise), shows and clears what it holds.</summary>
+interface IModule
+{
+    Task<IResult?> Route(HttpContext ctx, string host, int port, string path);
+    object State();
+    void Reset();
+}
+
+/// <summary>What the services share: the data folder and JSON answers.</summary>
+static class S
+{
+    public static string Dir = "";
+    static readonly JsonSerializerOptions jsonOptions = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+
+    public static IResult DataFile(string folder, string rel)
+    {
+        var file = Path.Join(Dir, folder, rel);
+        if (!File.Exists(file)) return Results.NotFound();
+        var type = Path.GetExtension(file) switch { ".html" => "text/html", ".json" => "application/json", _ => "application/octet-stream" };
+        return Results.Bytes(File.ReadAllBytes(file), type);
+    }
+
+    /// <summary>A JSON input file of the data folder, or null when there is none.</summary>
+    public static JsonNode? Read(string rel)
+    {
+        var file = Path.Join(Dir, rel);
+        return File.Exists(file) ? JsonNode.Parse(File.ReadAllText(file)) : null;
+    }
+
+    public static IEnumerable<JsonNode?> Titles() => Read("imdb/titles.json")?.AsArray() ?? [];
+
+    public static IResult Json(object value) => Results.Text(JsonSerializer.Serialize(value, jsonOptions), "application/json");
+}
