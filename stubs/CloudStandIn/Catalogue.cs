@@ -1,0 +1,36 @@
+// The catalogue of the maker's cloud: the title status service (which titles or episodes have files, in the
+// source or in a runtime config, for a user) and the files of a title, with their access entries.
+using System.Text.Json.Nodes;
+
+/// <summary>
+/// status/movies.json and status/episodes.json hold rows {IMDbID, Title, Season, Episode, FileNames, Available,
+/// Fullfilled, RuntimeConfigID (none: the source), UserID, New}; watch/files.json the files
+/// [{IMDbID, FileName, Size, Entries: [{Uri}]}].
+/// </summary>
+class Catalogue : IModule
+{
+    public async Task<IResult?> Route(HttpContext ctx, string host, int port, string path)
+    {
+        var q = ctx.Request.Query;
+        switch (path)
+        {
+            case "/api/AAA/GetMoviesStatus" or "/api/AAA/GetTVShowStatus" when ctx.Request.Method == "POST":
+                var ids = JsonNode.Parse(await new StreamReader(ctx.Request.Body).ReadToEndAsync())!.AsArray().Select(c => (string?)c).ToHashSet();
+                var rows = S.Read(path.EndsWith("MoviesStatus") ? "status/movies.json" : "status/episodes.json")?.AsArray() ?? [];
+                bool Is(JsonNode row, string field, string value) => string.Equals((string?)row[field], value.Length == 0 ? null : value, StringComparison.OrdinalIgnoreCase);
+                return S.Json(rows.Where(r =>
+                    (ids.Count == 0 || ids.Contains((string?)r!["IMDbID"]))
+                    && Is(r!, "RuntimeConfigID", q["runtimeConfigId"].ToString())
+                    && (q["userId"].Count == 0 || Is(r!, "UserID", q["userId"].ToString()))
+                    && (q["onlyReturnsNew"] != "true" || (bool?)r!["New"] == true)
+                    && (q["onlyReturnsFullfilled"] != "true" || r!["FileNames"]?.AsArray().Count > 0)).ToArray());
+            case "/api/watch/files":
+                return S.Json((S.Read("watch/files.json")?.AsArray() ?? []).Where(f => (string?)f!["IMDbID"] == q["imdbId"]).ToArray());
+        }
+        return null;
+    }
+
+    public object State() => new { };
+
+    public void Reset() { }
+}
