@@ -65,13 +65,6 @@ static class SyncGoCloud
     public static async Task CopyOneAsync(string parameter, string rid, string buildDefID, IEnumerable<(string Key, string IMDbID, string[] FileNames)> pendings)
     {
         IGlobalCache cache = new GCPGlobalCache();
-        var settings = (await $"http://{Consts.MFuncHostName}/api/getgroup?id={rid}".GetUrlStringAsync()).FromJSONObject<SetttingsGroup>()?.RuntimeSettings ?? new();
-        ODriveAccount? account = settings.GetStringValueByKey("RuntimeType") is "ONEDRIVE" or "ONEDRIVEB"
-            ? new() { ClientId = settings["ClientId"], Password = settings["ClientSecret"], RToken = settings.GetStringValueByKey("refresh_token") ?? settings["RefreshToken"] }
-            : null;
-        var googleDrive = settings.GetStringValueByKey("RuntimeType") == "KEYVAULT" && settings.GetStringValueByKey("Note")?.StartsWith("Google.Apis") == true;
-        if (account == null && !googleDrive) throw new ArgumentNullException(nameof(account));
-
         foreach (var (key, imdbId, fileNames) in pendings)
         {
             if (fileNames.IsEmptyItems() || (await cache.GetStringAsync(key)).IsNotEmptyItems()) continue;
@@ -79,6 +72,13 @@ static class SyncGoCloud
             var link = file == null ? null : await Utils.GetCDNLinkAsync(file.FileName);
             if (link.IsEmptyItems()) continue;
             file!.Entries.First().Uri = link;
+
+            var settings = (await $"http://{Consts.MFuncHostName}/api/getgroup?id={rid}".GetUrlStringAsync()).FromJSONObject<SetttingsGroup>()?.RuntimeSettings ?? new();
+            ODriveAccount? account = settings.GetStringValueByKey("RuntimeType") is "ONEDRIVE" or "ONEDRIVEB"
+                ? new() { ClientId = settings["ClientId"], Password = settings["ClientSecret"], RToken = settings.GetStringValueByKey("refresh_token") ?? settings["RefreshToken"] }
+                : null;
+            var googleDrive = settings.GetStringValueByKey("RuntimeType") == "KEYVAULT" && settings.GetStringValueByKey("Note")?.StartsWith("Google.Apis") == true;
+            if (account == null && !googleDrive) throw new ArgumentNullException(nameof(account));
             Utils.Log($"Copying {file.FileName} to {rid}");
             await new SyncGoCloudTask { TheFile = file, Account = account, GoogleTargetRuntimeConfigID = googleDrive ? rid : null, CustomConcurrentKey = buildDefID }.RunAsync(parameter);
             await cache.SetStringAsync(key, file.FileName, TimeSpan.FromHours(6));

@@ -5,7 +5,7 @@ using System.Text.Json.Nodes;
 /// <summary>
 /// status/movies.json and status/episodes.json hold rows {IMDbID, Title, Season, Episode, FileNames, Available,
 /// Fullfilled, RuntimeConfigID (none: the source), UserID, New}; watch/files.json the files
-/// [{IMDbID, FileName, Size, Entries: [{Uri}]}].
+/// [{IMDbID, FileName, Size, Entries: [{Uri}]}]; cdn/NAME the bytes the CDN serves for a file.
 /// </summary>
 class Catalogue : IModule
 {
@@ -24,6 +24,12 @@ class Catalogue : IModule
                     && (q["userId"].Count == 0 || Is(r!, "UserID", q["userId"].ToString()))
                     && (q["onlyReturnsNew"] != "true" || (bool?)r!["New"] == true)
                     && (q["onlyReturnsFullfilled"] != "true" || r!["FileNames"]?.AsArray().Count > 0)).ToArray());
+            case var cdn when cdn.StartsWith("/cdn/Drive/tls/") && host == "gcp.media.example":
+                // the CDN's link to a file of cdn/ in the data folder; nothing when there is no such file
+                var name = Uri.UnescapeDataString(cdn["/cdn/Drive/tls/".Length..]);
+                return File.Exists(Path.Join(S.Dir, "cdn", name)) ? Results.Text($"https://cdn.media.example/files/{Uri.EscapeDataString(name)}") : Results.NotFound();
+            case var file when file.StartsWith("/files/") && host == "cdn.media.example":
+                return S.DataFile("cdn", Uri.UnescapeDataString(file["/files/".Length..]));
             case "/api/watch/files":
                 return S.Json((S.Read("watch/files.json")?.AsArray() ?? []).Where(f => (string?)f!["IMDbID"] == q["imdbId"]).ToArray());
         }
