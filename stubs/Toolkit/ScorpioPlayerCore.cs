@@ -108,7 +108,8 @@ namespace dalnefen.ScorpioPlayer.Core.IMDb
     public class HomePageEntry
     {
         public string Id { get; set; }
-        public string Value { get; set; }
+        /// <summary>The ids the list holds.</summary>
+        public string[] Value { get; set; }
     }
 
     public class HomePage

@@ -51,6 +51,9 @@ namespace ConsoleTasks.Tests
         /// <summary>Clears what earlier calls stored.</summary>
         public void Reset() => direct.PostAsync("_standin/reset", null).Result.EnsureSuccessStatusCode();
 
+        /// <summary>Posts to a stand-in service directly, e.g. ("api/index?key=K", value) stores a media index entry.</summary>
+        public void Post(string pathAndQuery, string body) => direct.PostAsync(pathAndQuery, new StringContent(body)).Result.EnsureSuccessStatusCode();
+
         public JsonNode State() => JsonNode.Parse(direct.GetStringAsync("_standin/state").Result)!;
 
         /// <summary>Runs a task; stops it once a printed line satisfies stopWhen.</summary>
