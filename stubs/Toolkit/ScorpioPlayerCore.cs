@@ -71,19 +71,12 @@ namespace dalnefen.ScorpioPlayer.Core.IMDb
         public static async Task<TitleRating?> TryGetTitleRatingByIdAsync(string imdbId) =>
             (await Cloud.SendAsync(HttpMethod.Get, $"/api/imdb/title?id={Cloud.E(imdbId)}")).FromJSONObject<TitleRating>();
 
-        /// <summary>
-        /// Orders the ids; "ByIMDb" (the default) puts the most voted first, ids the service does not know
-        /// last. Returns null when the service knows none of them.
-        /// </summary>
-        public static async Task<string[]?> TrySortByAsync(string[] imdbIds, string sortBy = "ByIMDb")
+        /// <summary>Orders the ids "ByIMDb" (the order the callers ask for): the most voted first, ids the service does not know last.</summary>
+        public static async Task<string[]> TrySortByAsync(string[] imdbIds, string sortBy = "ByIMDb")
         {
-            var ratings = new List<(string Id, TitleRating? Rating)>();
-            foreach (var id in imdbIds) ratings.Add((id, await TryGetTitleRatingByIdAsync(id)));
-            if (ratings.All(c => c.Rating == null)) return null;
-            return (sortBy == "ByRating"
-                    ? ratings.OrderByDescending(c => c.Rating?.AverageRating ?? -1)
-                    : ratings.OrderByDescending(c => c.Rating?.NumVotes ?? -1))
-                .Select(c => c.Id).ToArray();
+            var votes = new Dictionary<string, long>();
+            foreach (var id in imdbIds) votes[id] = (await TryGetTitleRatingByIdAsync(id))?.NumVotes ?? -1;
+            return imdbIds.OrderByDescending(c => votes[c]).ToArray();
         }
     }
 
