@@ -73,13 +73,12 @@ namespace dalnefen.ScorpioPlayer.Core.IMDb
 
         /// <summary>
         /// Orders the ids; "ByIMDb" (the default) puts the most voted first, ids the service does not know
-        /// last. Returns null when the service knows none of them.
+        /// last.
         /// </summary>
         public static async Task<string[]?> TrySortByAsync(string[] imdbIds, string sortBy = "ByIMDb")
         {
             var ratings = new List<(string Id, TitleRating? Rating)>();
             foreach (var id in imdbIds) ratings.Add((id, await TryGetTitleRatingByIdAsync(id)));
-            if (ratings.All(c => c.Rating == null)) return null;
             return (sortBy == "ByRating"
                     ? ratings.OrderByDescending(c => c.Rating?.AverageRating ?? -1)
                     : ratings.OrderByDescending(c => c.Rating?.NumVotes ?? -1))

@@ -32,10 +32,10 @@ namespace consoletasks.tasks.CompiledJSONGraph
                 Utils.Log(result.ToString());
             }
 
-            JObject amsarry = (await dalnefen.ScorpioPlayer.Core.Extension.GetUrlStringAsync($"https://files.media.example/dl/files/tsv/ixrevik_utils_getmediaindexvaluebyid_GetTVShowStatusAll/0.json")).FromJSONObject<JArray>().FirstOrDefault() as JObject;
-            // Reads the "JSON" property of the first array element; an empty array gives null here
-            // and the next line then throws.
-            string amstr = amsarry.Property("JSON").Value.ToString();
+            JObject amsarry = (await dalnefen.ScorpioPlayer.Core.Extension.GetUrlStringAsync($"https://files.media.example/dl/files/tsv/ixrevik_utils_getmediaindexvaluebyid_GetTVShowStatusAll/0.json")).FromJSONObject<JArray>()?.FirstOrDefault() as JObject;
+            // Reads the "JSON" property of the first array element; an empty array gives null and
+            // nothing more is pushed.
+            string amstr = amsarry?.Property("JSON")?.Value.ToString();
 
             if (amstr.IsNotEmptyItems())
             {
@@ -44,11 +44,12 @@ namespace consoletasks.tasks.CompiledJSONGraph
                 {
                     List<string> pendingimdbids = items.Select(c => c.IMDbID).ToList();
 
-                    // Publishes the full tracked list, not the filtered subset, whenever at least
-                    // one tracked series is missing from the availability items.
-                    if (alltitlesonarr.Where(c => pendingimdbids.Contains(c.imdbId) == false).ToArray().IsNotEmptyItems())
+                    // Publishes the tracked series missing from the availability items, when there
+                    // are any.
+                    var fullfilled = alltitlesonarr.Where(c => pendingimdbids.Contains(c.imdbId) == false).ToArray();
+                    if (fullfilled.IsNotEmptyItems())
                     {
-                        bool result = await Utils.PushMediaIndex("SonarrFullfilledAll", "CompiledJSONGraph", alltitlesonarr.ToJSONString());
+                        bool result = await Utils.PushMediaIndex("SonarrFullfilledAll", "CompiledJSONGraph", fullfilled.ToJSONString());
                         Utils.Log(result.ToString());
                     }
                 }
