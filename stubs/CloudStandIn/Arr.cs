@@ -1,9 +1,6 @@
-// Stand-in for Sonarr and Radarr (their v3 HTTP APIs, API key checked) at any host and port that has a data file,
-// and for the episode status service (POST http://spimdb.mediahub.example/api/AAA/GetTVShowStatus).
+// Stand-in for Sonarr and Radarr (their v3 HTTP APIs, API key checked) at any host and port that has a data file.
 // Inputs: sonarr/HOST_PORT.json {"apiKey":..,"profiles":[..],"rootfolders":[..],"series":[..],"lookup":[..]},
-// radarr/HOST_PORT.json {"apiKey":..,"movies":[..]}, status/episodes.json [{"IMDbID","Season","Episode","Available",
-// "Fullfilled","FileNames":[..],"RuntimeConfigID"}]: rows without RuntimeConfigID are the catalogue's, rows with one
-// are what that runtime config holds.
+// radarr/HOST_PORT.json {"apiKey":..,"movies":[..]}.
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 
@@ -15,8 +12,6 @@ class Arr : IModule
     public async Task<IResult?> Route(HttpContext ctx, string host, int port, string path)
     {
         var req = ctx.Request;
-        if (host == "spimdb.mediahub.example" && path == "/api/AAA/GetTVShowStatus" && req.Method == "POST")
-            return await Status(req);
         if (!path.StartsWith("/api/v3/")) return null;
         var name = new[] { "sonarr", "radarr" }.Select(k => $"{k}/{host}_{port}").FirstOrDefault(k => instances.ContainsKey(k) || File.Exists(Path.Join(S.Dir, k + ".json")));
         if (name == null) return null;
@@ -53,19 +48,6 @@ class Arr : IModule
             }
         }
         return Results.NotFound();
-    }
-
-    /// <summary>The status rows of the posted ids: of the runtime config named (else the catalogue's), only fulfilled
-    /// ones when onlyReturnsFullfilled=true, and only those with files unless allEpisodes=true.</summary>
-    static async Task<IResult> Status(HttpRequest req)
-    {
-        var ids = JsonNode.Parse(await new StreamReader(req.Body).ReadToEndAsync())!.AsArray().Select(c => (string?)c).ToHashSet();
-        bool On(string name) => bool.TryParse(req.Query[name], out var b) && b;
-        var config = req.Query["runtimeConfigId"].ToString();
-        return S.Json((S.Read("status/episodes.json")?.AsArray() ?? []).Where(r => ids.Contains((string?)r!["IMDbID"])
-            && ((string?)r["RuntimeConfigID"] ?? "") == config
-            && (!On("onlyReturnsFullfilled") || (bool?)r["Fullfilled"] == true)
-            && (On("allEpisodes") || r["FileNames"] is JsonArray { Count: > 0 })));
     }
 
     public object State() => instances.ToDictionary(e => e.Key, e => e.Value);

@@ -4,7 +4,9 @@ using System.Text.Json.Nodes;
 
 /// <summary>
 /// status/movies.json and status/episodes.json hold rows {IMDbID, Title, Season, Episode, FileNames, Available,
-/// Fullfilled, RuntimeConfigID (none: the source), UserID, New}; watch/files.json the files
+/// Fullfilled, RuntimeConfigID (none: the catalogue's; one: what that runtime config holds), UserID, New}; the
+/// service answers the rows of the posted ids (all when none are posted) that match the query: runtimeConfigId,
+/// userId, onlyReturnsNew, onlyReturnsFullfilled (Fullfilled, or has files), and only rows with files unless allEpisodes; watch/files.json the files
 /// [{IMDbID, FileName, Size, Entries: [{Uri}]}]; cdn/NAME the bytes the CDN serves for a file.
 /// </summary>
 class Catalogue : IModule
@@ -17,13 +19,15 @@ class Catalogue : IModule
             case "/api/AAA/GetMoviesStatus" or "/api/AAA/GetTVShowStatus" when ctx.Request.Method == "POST":
                 var ids = JsonNode.Parse(await new StreamReader(ctx.Request.Body).ReadToEndAsync())!.AsArray().Select(c => (string?)c).ToHashSet();
                 var rows = S.Read(path.EndsWith("MoviesStatus") ? "status/movies.json" : "status/episodes.json")?.AsArray() ?? [];
-                bool Is(JsonNode row, string field, string value) => string.Equals((string?)row[field], value.Length == 0 ? null : value, StringComparison.OrdinalIgnoreCase);
+                bool On(string name) => bool.TryParse(q[name], out var b) && b;
+                bool Has(JsonNode r) => r["FileNames"] is JsonArray { Count: > 0 };
                 return S.Json(rows.Where(r =>
                     (ids.Count == 0 || ids.Contains((string?)r!["IMDbID"]))
-                    && Is(r!, "RuntimeConfigID", q["runtimeConfigId"].ToString())
-                    && (q["userId"].Count == 0 || Is(r!, "UserID", q["userId"].ToString()))
-                    && (q["onlyReturnsNew"] != "true" || (bool?)r!["New"] == true)
-                    && (q["onlyReturnsFullfilled"] != "true" || r!["FileNames"]?.AsArray().Count > 0)).ToArray());
+                    && ((string?)r!["RuntimeConfigID"] ?? "") == q["runtimeConfigId"].ToString()
+                    && (q["userId"].Count == 0 || (string?)r["UserID"] == q["userId"])
+                    && (!On("onlyReturnsNew") || (bool?)r["New"] == true)
+                    && (!On("onlyReturnsFullfilled") || ((bool?)r["Fullfilled"] ?? Has(r)))
+                    && (On("allEpisodes") || Has(r))).ToArray());
             case var cdn when cdn.StartsWith("/cdn/Drive/tls/") && host == "gcp.media.example":
                 // the CDN's link to a file of cdn/ in the data folder; nothing when there is no such file
                 var name = Uri.UnescapeDataString(cdn["/cdn/Drive/tls/".Length..]);
