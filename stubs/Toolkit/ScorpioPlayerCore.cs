@@ -30,8 +30,8 @@ namespace dalnefen.ScorpioPlayer.Core
         }
 
         /// <summary>
-        /// The shooter hash: MD5 of the 4 KiB blocks at 4 KiB, one third, two thirds, and 8 KiB before the
-        /// end, as hex, joined with ';'. The stream must be seekable and at least 8 KiB long.
+        /// The shooter hash: MD5 of the 4 KiB blocks at 4 KiB, two thirds, one third, and 8 KiB before the
+        /// end, in that order, as hex, joined with ';'. The stream must be seekable and at least 12 KiB long.
         /// </summary>
         public static string GetShooterHashString(Stream stream, Action<string>? log = null, bool dispose = false)
         {

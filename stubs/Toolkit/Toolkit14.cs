@@ -136,7 +136,7 @@ public class MediaProfile
 
 public static class Utils
 {
-    /// <summary>Reads the head of the media behind the link; null when the link gives no media.</summary>
+    /// <summary>Reads the head of the media behind the link and hands its profile to the cloud; null when the link gives no media.</summary>
     public static async Task<MediaProfile?> GenerateMediaProfileAsync(string link, bool readWhole)
     {
         using var request = new HttpRequestMessage(HttpMethod.Get, link);
@@ -148,6 +148,9 @@ public static class Utils
             : bytes.Length >= 4 && bytes[0] == 0x1A && bytes[1] == 0x45 && bytes[2] == 0xDF && bytes[3] == 0xA3 ? "matroska" : null;
         if (container == null) return null;
         var size = response.Content.Headers.ContentRange?.Length ?? response.Content.Headers.ContentLength ?? bytes.Length;
-        return new MediaProfile { Link = link, Size = size, ContentType = response.Content.Headers.ContentType?.MediaType, Container = container };
+        var profile = new MediaProfile { Link = link, Size = size, ContentType = response.Content.Headers.ContentType?.MediaType, Container = container };
+        if (await Cloud.SendAsync(HttpMethod.Post, "/api/mediaprofile", profile.ToJSONString()) == null)
+            throw new HttpRequestException("storing the media profile failed");
+        return profile;
     }
 }

@@ -51,6 +51,9 @@ namespace ConsoleTasks.Tests
         /// <summary>Clears what earlier calls stored.</summary>
         public void Reset() => direct.PostAsync("_standin/reset", null).Result.EnsureSuccessStatusCode();
 
+        /// <summary>Posts straight to the stand-in, whose services answer on any host (e.g. api/index?key=K to seed the media index).</summary>
+        public void Post(string relative, string body) => direct.PostAsync(relative, new StringContent(body)).Result.EnsureSuccessStatusCode();
+
         public JsonNode State() => JsonNode.Parse(direct.GetStringAsync("_standin/state").Result)!;
 
         /// <summary>Runs a task; stops it once a printed line satisfies stopWhen.</summary>
