@@ -30,7 +30,7 @@ namespace consoletasks
         public static WebClient GetWebClient() => new WebClient();
 
         /// <summary>
-        /// Every media index entry whose key starts with the key.
+        /// The media index entry of the key and the entries below it (keys that go on with "_").
         /// </summary>
         public static async Task<KeyValue[]> GetIndexAsync(string key) =>
             (await IndexUrl(key).GetUrlStringAsync()).FromJSONObject<KeyValue[]>() ?? [];

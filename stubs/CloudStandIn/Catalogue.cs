@@ -7,7 +7,7 @@ using System.Text.Json.Nodes;
 /// Fullfilled, RuntimeConfigID (none: the catalogue's; one: what that runtime config holds), UserID, New}; the
 /// service answers the rows of the posted ids (all when none are posted) that match the query: runtimeConfigId,
 /// userId, onlyReturnsNew, onlyReturnsFullfilled (Fullfilled, or has files), and only rows with files unless allEpisodes; watch/files.json the files
-/// [{IMDbID, FileName, Size, Entries: [{Uri}]}]; cdn/NAME the bytes the CDN serves for a file.
+/// [{IMDbID, FileName, Size, Entries: [{Uri}]}].
 /// </summary>
 class Catalogue : IModule
 {
@@ -28,12 +28,6 @@ class Catalogue : IModule
                     && (!On("onlyReturnsNew") || (bool?)r["New"] == true)
                     && (!On("onlyReturnsFullfilled") || ((bool?)r["Fullfilled"] ?? Has(r)))
                     && (On("allEpisodes") || Has(r))).ToArray());
-            case var cdn when cdn.StartsWith("/cdn/Drive/tls/") && host == "gcp.media.example":
-                // the CDN's link to a file of cdn/ in the data folder; nothing when there is no such file
-                var name = Uri.UnescapeDataString(cdn["/cdn/Drive/tls/".Length..]);
-                return File.Exists(Path.Join(S.Dir, "cdn", name)) ? Results.Text($"https://cdn.media.example/files/{Uri.EscapeDataString(name)}") : Results.NotFound();
-            case var file when file.StartsWith("/files/") && host == "cdn.media.example":
-                return S.DataFile("cdn", Uri.UnescapeDataString(file["/files/".Length..]));
             case "/api/watch/files":
                 return S.Json((S.Read("watch/files.json")?.AsArray() ?? []).Where(f => (string?)f!["IMDbID"] == q["imdbId"]).ToArray());
         }

@@ -141,7 +141,7 @@ async Task<IResult> Route(HttpContext ctx, string host, int port, string path)
             break;
         case (_, "/api/index"):
             var ik = Q("key");
-            if (m == "GET") return Json(index.Where(e => e.Key.StartsWith(ik, StringComparison.Ordinal)).OrderBy(e => e.Key, StringComparer.Ordinal).Select(e => new { e.Key, e.Value }));
+            if (m == "GET") return Json(index.Where(e => e.Key == ik || e.Key.StartsWith(ik + "_", StringComparison.Ordinal)).OrderBy(e => e.Key, StringComparer.Ordinal).Select(e => new { e.Key, e.Value }));
             if (m == "POST") { index[ik] = await Body(); return Results.Text("true"); }
             if (m == "DELETE") return Results.Text(index.TryRemove(ik, out _) ? "true" : "false");
             break;
