@@ -1,4 +1,5 @@
 using YoutubeExplode;
+using YoutubeExplode.Videos.Streams;
 
 namespace consoletasks
 {
@@ -20,41 +21,36 @@ namespace consoletasks
             }
 
             /// <summary>
-            /// Stores the trailer of the item unless it is stored already. The item's known trailer video is
-            /// taken; downloadMissing also searches YouTube for one when the item has none yet. A parameter
-            /// that is a number caps the video height.
+            /// Fetches the item's trailer (the best muxed stream of the first YouTube result for "Title Year trailer") and
+            /// stores it in place of the stored one; an item with no stored trailer yet is fetched only when downloadMissing.
             /// </summary>
             public static async Task DownloadItem(string parameter, string item, bool downloadMissing)
             {
                 var imdbId = item?.Trim();
                 if (imdbId.IsEmptyItems()) return;
-                if ((await TrailerUrl(imdbId!).GetUrlStringAsync()) != null)
-                {
-                    Log($"Trailer stored: {imdbId}");
-                    return;
-                }
+                using (var stored = await http.GetAsync(TrailerUrl(imdbId!), HttpCompletionOption.ResponseHeadersRead))
+                    if (!stored.IsSuccessStatusCode && !downloadMissing)
+                    {
+                        Log($"No trailer yet: {imdbId}");
+                        return;
+                    }
 
-                var title = (await $"https://cloud.toolkit.example/api/imdb/title?id={imdbId}".GetUrlStringAsync())
-                    .FromJSONObject<Newtonsoft.Json.Linq.JObject>();
-                var videoId = (string?)title?["TrailerVideoId"];
-                if (videoId.IsEmptyItems() && downloadMissing && title != null)
-                {
-                    await foreach (var video in youtube!.Search.GetVideosAsync($"{title["Title"]} {title["Year"]} trailer"))
+                var title = await GetBasic(imdbId!);
+                string? videoId = null;
+                if (title != null)
+                    await foreach (var video in youtube!.Search.GetVideosAsync($"{title.Title} {title.Year} trailer"))
                     {
                         videoId = video.Id;
                         break;
                     }
-                }
-                if (videoId.IsEmptyItems())
+                if (videoId == null)
                 {
                     Log($"No trailer: {imdbId}");
                     return;
                 }
 
-                var manifest = await youtube!.Videos.Streams.GetManifestAsync(videoId!);
-                var maxHeight = int.TryParse(parameter, out var h) ? h : int.MaxValue;
-                var stream = manifest.GetMuxedStreams().Where(c => c.VideoQuality.MaxHeight <= maxHeight)
-                    .OrderByDescending(c => c.VideoQuality.MaxHeight).FirstOrDefault();
+                var manifest = await youtube!.Videos.Streams.GetManifestAsync(videoId);
+                var stream = manifest.GetMuxedStreams().TryGetWithHighestVideoQuality();
                 if (stream == null)
                 {
                     Log($"No stream: {imdbId} {videoId}");
@@ -62,7 +58,7 @@ namespace consoletasks
                 }
                 using var content = new MemoryStream();
                 await youtube.Videos.Streams.CopyToAsync(stream, content);
-                await http.PostAsync(TrailerUrl(imdbId!) + $"&videoId={videoId}", new ByteArrayContent(content.ToArray()));
+                (await http.PostAsync(TrailerUrl(imdbId!) + $"&videoId={videoId}", new ByteArrayContent(content.ToArray()))).EnsureSuccessStatusCode();
                 Log($"Trailer stored: {imdbId} {videoId} {stream.VideoQuality.Label}");
             }
         }
