@@ -57,7 +57,7 @@ class Trailers : IModule
                 if (Bytes(id) is not { } bytes) return S.Json(new { playabilityStatus = new { status = "ERROR", reason = "Video unavailable" } });
                 return S.Json(new
                 {
-                    playabilityStatus = new { status = "OK" },
+                    playabilityStatus = new { status = "OK" }, // one muxed format; bitrate is required, and with no duration known it is the clip's bits
                     videoDetails = new { videoId = id },
                     streamingData = new
                     {
