@@ -1,8 +1,8 @@
 // Test stand-in, not the real services: it stands in for the servers the program talks to -- the maker's cloud
 // services (settings groups, index files, media index, cache, queue, agent, IMDb titles, word service) and, as they
 // are added, the OneDrive/Google/Sonarr/... hosts. Hosts are served by name through a proxy: an HTTP proxy port and a
-// CONNECT port that answers TLS with a per-host certificate signed by a CA made at start.
-// Start: dotnet run --project stubs/CloudStandIn -- DATA_DIR [HTTP_PORT=8880] [CONNECT_PORT=8881]
+// CONNECT port that answers TLS with a per-host certificate signed by a CA made at start. SQL Server: SqlServer.cs.
+// Start: dotnet run --project stubs/CloudStandIn -- DATA_DIR [HTTP_PORT=8880] [CONNECT_PORT=8881] [SQL_PORT=8882]
 using System.Buffers;
 using System.Collections.Concurrent;
 using System.Net;
@@ -16,6 +16,7 @@ using Microsoft.AspNetCore.Server.Kestrel.Https;
 
 var dataDir = S.Dir = Path.GetFullPath(args[0]);
 int httpPort = args.Length > 1 ? int.Parse(args[1]) : 8880, connectPort = args.Length > 2 ? int.Parse(args[2]) : 8881;
+S.SqlPort = args.Length > 3 ? int.Parse(args[3]) : 8882;
 
 // stores (thread-safe, in memory)
 var cache = new ConcurrentDictionary<string, (string Value, DateTime? Expires)>();
@@ -208,6 +209,7 @@ interface IModule
 static class S
 {
     public static string Dir = "";
+    public static int SqlPort;
     static readonly JsonSerializerOptions jsonOptions = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     public static IResult DataFile(string folder, string rel)

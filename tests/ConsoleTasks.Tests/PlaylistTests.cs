@@ -27,5 +27,28 @@ namespace ConsoleTasks.Tests
 
         [Fact]
         public void PlaylistToWatchlist_WrongPasswordAddsNothing() => Assert.Equal(["tt7003"], Watchlist("nope"));
+
+        [Fact]
+        public void PlaylistYTS_MatchesTitlesInTheNewestDatabase_ThenOnlineOfTheSameYear()
+        {
+            standIn.Reset();
+            if (Directory.Exists(Path.Combine(standIn.Data, "sql"))) Directory.Delete(Path.Combine(standIn.Data, "sql"), true);
+            const string table = "create table title_basics_tsv_gz (tconst text, titleType text, primaryTitle text, originalTitle text, startYear int);";
+            standIn.Write("sql/IMDb_title_basics_tsv_gz_20250101.sql", table + "insert into title_basics_tsv_gz values ('tt7109', 'movie', 'Alpha', 'Alpha', 2020);");
+            standIn.Write("sql/IMDb_title_basics_tsv_gz_20260101.sql", table +
+                "insert into title_basics_tsv_gz values ('tt7101', 'tvSeries', 'Alpha', 'Alpha', 2020), ('tt7102', 'movie', 'Alpha', 'Alpha', 2020), ('tt7103', 'short', 'Delta', 'Delta Orig', 2022);");
+            string Cell(string title, int year) => $"<div class=\"browse-movie-wrap\"><a class=\"browse-movie-title\">{title}</a><div class=\"browse-movie-year\">{year}</div></div>";
+            const string page = "www/yts.lu/browse-movies/0/all/all/0/featured/0/all";
+            standIn.Write(page, Cell("Alpha", 2020) + Cell("Beta", 2021) + Cell("[FR] Delta Orig", 2022));
+            standIn.Write(page + "?page=2", Cell("Gamma", 2019) + Cell("Old", 1960));
+            standIn.Write("imdb/titles.json", new[]
+            {
+                new { IMDbID = "tt7104", Title = "Beta", Year = 2021 }, new { IMDbID = "tt7105", Title = "Gamma 2019", Year = 2018 },
+                new { IMDbID = "tt7106", Title = "Old", Year = 1960 },
+            });
+
+            Assert.Equal(0, standIn.Run("PlaylistYTSTask", standIn.Sql("master").ToBase64()).Code);
+            Assert.Equal("tt7102,tt7104,tt7103", (string)standIn.State()["index"]!["SMF_MoviesPlaylist_YTS.mx"]!);
+        }
     }
 }

@@ -57,26 +57,29 @@ namespace ConsoleTasks.Tests
         }
 
         [Fact]
-        public void ShooterHasher_MarksFileWithoutLink_TrailerRunHashesItUpToSqlServer()
+        public void ShooterHasher_MarksFileWithoutLink_TrailerRunStoresItsHash()
         {
             standIn.Reset();
             var item = new[] { new { Id = "p6-hash", FileName = "p6-hash.mkv" } };
             standIn.Write("tsv/ixrevik_utils_shooterhashpending_all/0.json", item);
             standIn.Write("tsv/ixrevik_utils_shooterhashpending_trailerlevel30/0.json", item);
-            var sql = "Server=localhost,1;Connect Timeout=2".ToBase64();
+            standIn.Write("sql/Utils.sql", "create table ShooterHash (MediaVaultKey text, Hash text);");
+            standIn.Write("sql/procs/sp_Utils.sql", "insert into ShooterHash select @A, @B where @C = 'shooterhashset';");
+            var sql = standIn.Sql("Utils").ToBase64();
 
             Assert.Equal(0, standIn.Run("ShooterHasherTask", sql).Code);
             Assert.Equal("p6-hash", (string)standIn.State()["index"]![Mark("CDNLink", "p6-hash")]!);
 
-            standIn.Write("media/p6-hash.mkv", RandomNumberGenerator.GetBytes(20000));
-            var (code, output) = standIn.Run("ShooterHasherTrailerTask", sql);
+            var bytes = RandomNumberGenerator.GetBytes(20000);
+            standIn.Write("media/p6-hash.mkv", bytes);
+            Assert.Equal(0, standIn.Run("ShooterHasherTrailerTask", sql).Code);
 
-            // hashed: the missing-link mark is cleared; storing the hash needs SQL Server (sp_Utils), which can't be had here
-            Assert.Equal(1, code);
-            Assert.Contains("ShooterHasherTrailerTask failed", output);
+            // hashed: the missing-link mark is cleared and the hash stored through sp_Utils
             var state = standIn.State();
-            Assert.Contains("GET gcp.media.example/media/p6-hash.mkv", Strings(state["calls"]));
             Assert.Null(state["index"]![Mark("CDNLink", "p6-hash")]);
+            var row = state["modules"]!["SqlServer"]!["Utils"]!["ShooterHash"]!.AsArray().Single()!;
+            var hash = dalnefen.ScorpioPlayer.Core.Extension.GetShooterHashString(new MemoryStream(bytes)).GetStringStableHashCode().ToString();
+            Assert.Equal(("p6-hash", hash), ((string)row["MediaVaultKey"]!, (string)row["Hash"]!));
         }
 
         [Fact]

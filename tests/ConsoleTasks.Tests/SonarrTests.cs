@@ -67,7 +67,7 @@ namespace ConsoleTasks.Tests
             Assert.Empty(standIn.State()["pushed"]!.AsObject());
         }
 
-        void WriteSonarr(string lookupImdbId)
+        void WriteSonarr(string lookupImdbId, params object[] series)
         {
             standIn.Reset();
             standIn.Write("imdb/titles.json", new[] { new { IMDbID = "tt0411008", Title = "Lost", Year = 2004 } });
@@ -76,7 +76,7 @@ namespace ConsoleTasks.Tests
                 apiKey = "SONARR_API_KEY",
                 profiles = new[] { new { id = 4, name = "Any" }, new { id = 6, name = "HD-720p - Low" } },
                 rootfolders = new[] { new { path = "/tv" } },
-                series = Array.Empty<object>(),
+                series,
                 lookup = new[] { new { title = "Lost", tvdbId = 73739, imdbId = lookupImdbId } },
             });
         }
@@ -105,12 +105,19 @@ namespace ConsoleTasks.Tests
         }
 
         [Fact]
-        public void Sonarr2_ReachesTheWatchlistQuery_AndReleasesItsLock()
+        public void Sonarr2_MonitorsEverySeries_AddsWatchlistSeriesItLacks_AndReleasesItsLock()
         {
-            WriteSonarr("tt0411008");
-            var (code, output) = standIn.Run("SonarrTask2");
-            Assert.Equal(1, code);
-            Assert.Contains("SQL Server", output);
+            WriteSonarr("tt0411008", new { id = 1, title = "Had", imdbId = "tt0000004", monitored = false, seasons = new[] { new { seasonNumber = 1, monitored = false } } });
+            standIn.Write($"sql/IMDb_title_basics_tsv_gz_{DateTime.UtcNow:yyyyMMdd}.sql", "create table title_basics_tsv_gz (tconst text, titleType text);" +
+                "insert into title_basics_tsv_gz values ('tt0411008', 'tvSeries'), ('tt0000002', 'movie'), ('tt0000004', 'tvMiniSeries'), ('tt0000005', 'tvSeries');");
+            standIn.Write("sql/Lookup.sql", "create table KeyValues (P1 text, P4 text);" +
+                "insert into KeyValues values ('Watchlist', 'tt0411008'), ('Watchlist', 'tt0000002'), ('Watchlist', 'tt0000004'), ('Seen', 'tt0000005');");
+
+            Assert.Equal(0, standIn.Run("SonarrTask2").Code);
+            var series = SonarrSeries();
+            Assert.True((bool)series[0]!["monitored"]! && (bool)series[0]!["seasons"]![0]!["monitored"]!);
+            var added = series.Skip(1).Single()!;
+            Assert.Equal(("tt0411008", 6, true), ((string)added["imdbId"]!, (int)added["qualityProfileId"]!, (bool)added["monitored"]!));
             var state = standIn.State();
             Assert.Contains(state["calls"]!.AsArray(), c => ((string)c!).StartsWith("POST cloud.toolkit.example/api/cache?key=ConsoleTasks_SonarrTask"));
             Assert.Empty(state["cache"]!.AsObject());

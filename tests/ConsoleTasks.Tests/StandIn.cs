@@ -14,7 +14,7 @@ namespace ConsoleTasks.Tests
     public sealed class StandIn : IDisposable
     {
         public readonly string Data = Directory.CreateTempSubdirectory("standin").FullName;
-        readonly int httpPort = FreePort(), connectPort = FreePort();
+        readonly int httpPort = FreePort(), connectPort = FreePort(), sqlPort = FreePort();
         readonly Process server;
         readonly HttpClient direct = new();
 
@@ -24,7 +24,7 @@ namespace ConsoleTasks.Tests
             while (!Directory.Exists(Path.Combine(root, "stubs", "CloudStandIn"))) root = Path.GetDirectoryName(root)!;
             var dll = Directory.GetFiles(Path.Combine(root, "stubs", "CloudStandIn", "bin"), "CloudStandIn.dll", SearchOption.AllDirectories)
                 .OrderByDescending(File.GetLastWriteTimeUtc).First();
-            server = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { dll, Data, $"{httpPort}", $"{connectPort}" }, RedirectStandardOutput = true })!;
+            server = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { dll, Data, $"{httpPort}", $"{connectPort}", $"{sqlPort}" }, RedirectStandardOutput = true })!;
             while (server.StandardOutput.ReadLine() is { } line && line != "ready") { }
             direct.BaseAddress = new Uri($"http://127.0.0.1:{httpPort}/");
         }
@@ -38,7 +38,10 @@ namespace ConsoleTasks.Tests
             return port;
         }
 
-        /// <summary>Writes an input file into the data folder (groups/, tsv/, imdb/, www/ ...).</summary>
+        /// <summary>A connection string to the stand-in's SQL Server; database NAME is made from sql/NAME.sql.</summary>
+        public string Sql(string database) => $"Server=127.0.0.1,{sqlPort};Database={database};User ID=sa;Password=standin;Encrypt=False";
+
+        /// <summary>Writes an input file into the data folder (groups/, tsv/, imdb/, www/, sql/ ...).</summary>
         public string Write(string relative, object content)
         {
             var path = Path.Combine(Data, relative);
@@ -65,6 +68,7 @@ namespace ConsoleTasks.Tests
             info.Environment["HTTPS_PROXY"] = $"http://127.0.0.1:{connectPort}";
             info.Environment["SSL_CERT_FILE"] = Path.Combine(Data, "ca.pem");
             info.Environment["NO_PROXY"] = "";
+            info.Environment["LookupConnectionString"] = Sql("Lookup");
             var output = new System.Text.StringBuilder();
             using var process = new Process { StartInfo = info };
             var stopped = new ManualResetEventSlim();
