@@ -151,18 +151,20 @@ class SqlServer : IModule
     static async Task Send(NetworkStream net, byte[] body)
     {
         const int size = 4096 - 8;
-        for (int at = 0, id = 1; at < body.Length || at == 0; at += size, id++)
+        var at = 0;
+        byte id = 1;
+        do
         {
             var n = Math.Min(size, body.Length - at);
             var packet = new byte[8 + n];
             packet[0] = 4;
-            packet[1] = (byte)(at + n >= body.Length ? 1 : 0);
+            packet[1] = (byte)(at + n == body.Length ? 1 : 0); // the last packet ends the message
             BinaryPrimitives.WriteUInt16BigEndian(packet.AsSpan(2), (ushort)packet.Length);
-            packet[6] = (byte)id;
+            packet[6] = id++;
             body.AsSpan(at, n).CopyTo(packet.AsSpan(8));
             await net.WriteAsync(packet);
-            if (at + n >= body.Length) break;
-        }
+            at += n;
+        } while (at < body.Length);
     }
 
     void Rpc(BinaryWriter w, string db, BinaryReader r)
