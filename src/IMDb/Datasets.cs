@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Microsoft.SqlServer.Management.Smo;
 
 namespace IMDb {
@@ -105,7 +106,7 @@ namespace IMDb {
                 new FieldDesc {
                 Name = "popularity",
                 DataType = DataType.Float,
-                GetValue = (string[] s) => float.TryParse(s[3], out var f) ? (float?)f : null
+                GetValue = (string[] s) => float.TryParse(s[3], CultureInfo.InvariantCulture, out var f) ? (float?)f : null
                 },
                 new FieldDesc {
                 Name = "video",
@@ -126,7 +127,7 @@ namespace IMDb {
             Fields = [
                 new FieldDesc {
                     // As for movies, the key is read from s[1]. popularity below uses
-                    // float.TryParse with the current culture. Text it cannot parse, such as an
+                    // float.TryParse with the invariant culture. Text it cannot parse, such as an
                     // empty value, becomes null instead of failing the row. For example, "12.5"
                     // becomes 12.5.
                     Name = "id",
@@ -152,7 +153,7 @@ namespace IMDb {
                 new FieldDesc {
                     Name = "popularity",
                     DataType = DataType.Float,
-                    GetValue = (string[] s) => float.TryParse(s[3], out var f) ? (float?)f : null
+                    GetValue = (string[] s) => float.TryParse(s[3], CultureInfo.InvariantCulture, out var f) ? (float?)f : null
                 }
             ]
         };
@@ -237,7 +238,7 @@ namespace IMDb {
                 new FieldDesc {
                     Name = "popularity",
                     DataType = DataType.Float,
-                    GetValue = (string[] s) => float.TryParse(s[2], out var f) ? (float?)f : null
+                    GetValue = (string[] s) => float.TryParse(s[2], CultureInfo.InvariantCulture, out var f) ? (float?)f : null
                 }
             ]
         };
@@ -644,7 +645,7 @@ namespace IMDb {
 
         /// <summary>
         /// This table has one rating row per title, keyed and clustered on tconst. Both numeric
-        /// columns are read with float.TryParse. Unparsable text gives null, for example "7.8"
+        /// columns are read with float.TryParse in the invariant culture. Unparsable text gives null, for example "7.8"
         /// gives 7.8f and "abc" gives null.
         /// </summary>
         internal static InfoFunc title_ratings_tsv_gz => new InfoFunc {
@@ -668,7 +669,7 @@ namespace IMDb {
                         // float.TryParse does not throw on bad text. The try block instead catches
                         // a row too short to have s[1], which throws IndexOutOfRangeException.
                         try {
-                            return  float.TryParse(s[1], out var r) ? (float?)r : null;
+                            return  float.TryParse(s[1], CultureInfo.InvariantCulture, out var r) ? (float?)r : null;
                         }
                         catch (Exception) {}
                         // This is reached only when the try block threw. A short row therefore
@@ -684,7 +685,7 @@ namespace IMDb {
                         // numVotes is parsed as a float for a column declared Int. For example,
                         // "1234" becomes 1234f.
                         try {
-                            return  float.TryParse(s[2], out var r) ? (float?)r : null;
+                            return  float.TryParse(s[2], CultureInfo.InvariantCulture, out var r) ? (float?)r : null;
                         }
                         catch (Exception) {}
                         // This is the fallback for a row with no s[2]. It stores 0, whereas

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO.Compression;
 using IMDb;
 using Xunit;
@@ -36,6 +37,11 @@ namespace ConsoleTasks.Tests
             Assert.Equal("", ratings[1][1]);
             Assert.Null(Value(d, "title.ratings.tsv.gz", "numVotes", ratings[1]));
             Assert.Equal(0f, Value(d, "title.ratings.tsv.gz", "averageRating", ratings[2]));
+            // a machine whose culture writes decimals with a comma reads the dataset's dots all the same
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { Assert.Equal(7.5f, Value(d, "title.ratings.tsv.gz", "averageRating", ratings[0])); }
+            finally { CultureInfo.CurrentCulture = culture; }
 
             var name = TSVReader.Read(Gz("n.tsv.gz", "header", "nm1\tFred Astaire\t1899\t\\N\tactor\ttt1"), SourceType.TSV).Single();
             Assert.Equal("FRED ASTAIRE", Value(d, "name.basics.tsv.gz", "primaryNameNormalized", name));
