@@ -234,8 +234,8 @@ namespace consoletasks
 
         private async Task<string> GetMagnetRedirectUrl(string url)
         {
-            HttpClient httpClient = new HttpClient();
-            var response = await httpClient.GetAsync(url);
+            using HttpClient httpClient = new HttpClient();
+            using var response = await httpClient.GetAsync(url);
 
             if (response.StatusCode == HttpStatusCode.Moved // 301
                 || response.StatusCode == HttpStatusCode.Found) // 302
@@ -255,7 +255,7 @@ namespace consoletasks
         /// </summary>
         internal static async Task<byte[]> GetRedirectUrlAsync(string url)
         {
-            HttpClient httpClient = new();
+            using HttpClient httpClient = new();
             var response = await httpClient.GetAsync(url);
 
             if (response.StatusCode == HttpStatusCode.Moved // 301
@@ -263,6 +263,7 @@ namespace consoletasks
             {
                 var _url = response.Headers.Location.ToString();
 
+                response.Dispose();
                 response = await httpClient.GetAsync(_url);
             }
 

@@ -24,7 +24,7 @@ namespace consoletasks
                 try
                 {
                     Utils.Log(host);
-                    SshClient sshClient = new SshClient(new ConnectionInfo(host, 22, username, new PasswordAuthenticationMethod(username, passowrd)));
+                    using SshClient sshClient = new SshClient(new ConnectionInfo(host, 22, username, new PasswordAuthenticationMethod(username, passowrd)));
                     sshClient.Connect();
                     var cmdtext = "cd /Users/builder/Documents/xcode/NextTrip && ./build_ipa.sh";
                     Console.WriteLine(sshClient.RunCommand(cmdtext).Result);

@@ -24,7 +24,8 @@ namespace consoletasks
                 // HttpClient timeout.
                 using (new System.Threading.CancellationTokenSource(System.TimeSpan.FromSeconds(30)))
                 {
-                    var stream = await new HttpClient() { Timeout = System.TimeSpan.FromSeconds(30) }.GetSeekableStreamAsync(realurl);
+                    using var http = new HttpClient() { Timeout = System.TimeSpan.FromSeconds(30) };
+                    using var stream = await http.GetSeekableStreamAsync(realurl);
                     var stable = dalnefen.ScorpioPlayer.Core.Extension.GetShooterHashString(stream).GetStringStableHashCode().ToString();
                     if (stable.IsNotEmptyItems())
                     {
