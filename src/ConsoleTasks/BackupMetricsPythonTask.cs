@@ -89,9 +89,10 @@ internal class BackupDatabaseTaskBase : ITask
             startInfo.ArgumentList.Add($"/SourceConnectionString:{ConnectionString}");
             if (Format == "dacpac")
                 startInfo.ArgumentList.Add("/p:ExtractAllTableData=False");
-            var process = System.Diagnostics.Process.Start(startInfo);
-            // The exit code is not checked; upload proceeds whatever the tool returned.
+            using var process = System.Diagnostics.Process.Start(startInfo);
+            // A failed export stops the run before anything is uploaded or deleted.
             process.WaitForExit();
+            if (process.ExitCode != 0) throw new Exception($"sqlpackage exited with {process.ExitCode}");
         }
 
         await new FolderOneDriveUploaderTask

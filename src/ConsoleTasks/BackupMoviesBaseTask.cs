@@ -32,7 +32,7 @@ class BackupMoviesBaseTask : ITask
 
         // The runtime type decides the upload path; an unknown type leaves both account and
         // googleDrive unset and the run throws.
-        var d = await ("http://" + Consts.MFuncHostName + "/api/getgroup?id=" + TargetRuntimeConfigID).GetUrlStringAsync();
+        var d = await ("https://" + Consts.MFuncHostName + "/api/getgroup?id=" + TargetRuntimeConfigID).GetUrlStringAsync();
         if (d.IsNotEmptyItems())
         {
             var runtimeConfig = d.FromJSONObject<SetttingsGroup>();

@@ -22,7 +22,7 @@ class BackupTVSeriesBaseTask : ITask
     {
         dalnefen.ScorpioPlayer.Core.ConsoleTasks.ODriveAccount account = null;
 
-        var d = await ("http://" + Consts.MFuncHostName + "/api/getgroup?id=" + TargetRuntimeConfigID).GetUrlStringAsync();
+        var d = await ("https://" + Consts.MFuncHostName + "/api/getgroup?id=" + TargetRuntimeConfigID).GetUrlStringAsync();
         if (d.IsNotEmptyItems())
         {
             var runtimeConfig = d.FromJSONObject<SetttingsGroup>();
@@ -104,9 +104,8 @@ class BackupTVSeriesBaseTask : ITask
         var sources = rp;
 
         rp = await Utils.GetTVShowStatus($"http://{Consts.SPIMDbHostName}/api/AAA/GetTVShowStatus?onlyReturnsFullfilled=true&runtimeConfigId={TargetUserID ?? TargetRuntimeConfigID}", imdbids);
-        // Unlike the movie task, a null result is not replaced here, so the Any call below would
-        // throw on null targets.
-        targets = rp;
+        // A null target list means nothing is present yet, so every source episode becomes pending.
+        targets = rp ?? new IMDbIDEpisodeStatus[] { };
 
         if (sources.IsNotEmptyItems())
         {

@@ -30,8 +30,8 @@ public class BlobUpdater : IProgress<long>
 
             Utils.Log($"{value} / {_size}");
 
-            // Integer division, so this passes 0 until value reaches _size and 1 at completion.
-            Utils.Progress(value / _size);
+            // The fraction done, from 0 to 1.
+            Utils.Progress((double)value / _size);
         }
     }
 }

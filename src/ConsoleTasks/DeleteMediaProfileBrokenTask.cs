@@ -49,22 +49,21 @@ public class DeleteMediaProfileBrokenTask : ITask
                     {
                         // A new HttpClient is created for each item, with a six-minute timeout
                         // because a delete may run long.
-                        var http = new HttpClient();
+                        using var http = new HttpClient();
                         http.Timeout = TimeSpan.FromSeconds(360);
                         Utils.Log("Deleting Item: " + item.ToJSONString());
-                        var deleteRespons = await http.DeleteAsync("https://" + Consts.MFuncHostName + "/api/users/any/api/finder/getregularlink?id=" + Uri.EscapeDataString(item.FileName));
+                        using var deleteRespons = await http.DeleteAsync("https://" + Consts.MFuncHostName + "/api/users/any/api/finder/getregularlink?id=" + Uri.EscapeDataString(item.FileName));
                         // The per-file delete URL is called whatever the API status; the two
                         // branches differ only in what they log.
                         if (deleteRespons.IsSuccessStatusCode)
                         {
-                            // FileName is put into this URL without escaping, whereas the API call
-                            // above escapes it.
-                            var delete = await ("http://gcp.media.example/dl/files/tsv/ixrevik_utils_noprofiledelete_" + item.FileName + "/0.tsv").GetUrlStringAsync();
+                            // FileName is escaped here as in the API call above.
+                            var delete = await ("http://gcp.media.example/dl/files/tsv/ixrevik_utils_noprofiledelete_" + Uri.EscapeDataString(item.FileName) + "/0.tsv").GetUrlStringAsync();
                             Utils.Log($">>>>>>Delete Item: {delete} - {item.ToJSONString(true, true)}");
                         }
                         else
                         {
-                            var delete = await ("http://gcp.media.example/dl/files/tsv/ixrevik_utils_noprofiledelete_" + item.FileName + "/0.tsv").GetUrlStringAsync();
+                            var delete = await ("http://gcp.media.example/dl/files/tsv/ixrevik_utils_noprofiledelete_" + Uri.EscapeDataString(item.FileName) + "/0.tsv").GetUrlStringAsync();
                             Utils.Log($">>>>>>Delete Item: {delete}");
                         }
                     }

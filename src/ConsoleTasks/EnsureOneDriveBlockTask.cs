@@ -31,6 +31,7 @@ internal class EnsureOneDriveBlockTask : ITask
         {
             try
             {
+                await _cache.SetStringAsync(lockKey, lockKey, TimeSpan.FromHours(3));
                 var tempDir = Path.Combine(Path.GetTempPath(), "Media");
 
                 if (!Directory.Exists(tempDir))
@@ -40,7 +41,8 @@ internal class EnsureOneDriveBlockTask : ITask
                 string filePath = tempDir;
                 // The reference copy is downloaded again on each run and written to the temp
                 // folder so that it can be uploaded to drives that lack it.
-                var demoFile = await new HttpClient().GetByteArrayAsync("https://fs.media.example/dl/files/" + _demoFile);
+                using var http = new HttpClient();
+                var demoFile = await http.GetByteArrayAsync("https://fs.media.example/dl/files/" + _demoFile);
                 var mediaFile = Path.Combine(filePath, _demoFile);
 
                 File.WriteAllBytes(mediaFile, demoFile);
@@ -67,7 +69,8 @@ internal class EnsureOneDriveBlockTask : ITask
                         Utils.Log("Checking ShooterHash ClientId: " + oneDriveRestApi.ClientId);
                         var downloadUrl = JObject.Parse(item.OriginalJson)["@microsoft.graph.downloadUrl"].ToString();
                         var cacheKey = "OneDriveBlockClientIdBad_" + oneDriveRestApi.ClientId;
-                        var currentShooterHash = dalnefen.ScorpioPlayer.Core.Extension.GetShooterHashString(await new HttpClient().GetSeekableStreamAsync(downloadUrl), null, true).GetStringStableHashCode().ToString();
+                        using var driveFile = await http.GetSeekableStreamAsync(downloadUrl);
+                        var currentShooterHash = dalnefen.ScorpioPlayer.Core.Extension.GetShooterHashString(driveFile, null, true).GetStringStableHashCode().ToString();
                         if (currentShooterHash == shooterHash)
                         {
                             Utils.Log("Checking ShooterHash ClientId Good");

@@ -28,7 +28,8 @@ namespace consoletasks
                 await UpdateTableAsync(table, param.Force);
                 // Runs once per table, after that table finishes, so the remote name list picks up
                 // each rebuilt database.
-                await new HttpClient().GetAsync("http://spimdb.mediahub.example/api/Sync/UpdateDBNames");
+                using var http = new HttpClient();
+                using var _ = await http.GetAsync("http://spimdb.mediahub.example/api/Sync/UpdateDBNames");
             }
         }
 

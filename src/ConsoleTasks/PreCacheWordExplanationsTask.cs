@@ -26,15 +26,14 @@ namespace consoletasks
                         Console.WriteLine($"==================================================================================================");
 
                     }
-
-                    // The delay sits inside try, so after an exception the next call is made at
-                    // once without waiting.
-                    await Task.Delay(TimeSpan.FromSeconds(30));
                 }
                 catch (Exception ex)
                 {
                     Console.WriteLine(ex.Message);
                 }
+
+                // The delay follows the catch, so a failed call waits as long as a good one.
+                await Task.Delay(TimeSpan.FromSeconds(30));
             }
         }
     }

@@ -26,7 +26,7 @@ namespace consoletasks
                 try
                 {
                     Utils.Log(host);
-                    SshClient sshClient = new SshClient(new ConnectionInfo(host, 22, username, new PasswordAuthenticationMethod(username, passowrd)));
+                    using SshClient sshClient = new SshClient(new ConnectionInfo(host, 22, username, new PasswordAuthenticationMethod(username, passowrd)));
                     sshClient.Connect();
                     sshClient.RunCommand("sudo wget -O /home/scorpioupdate https://gcp.player.example/scripts/update");
                     sshClient.RunCommand("sudo chmod +x /home/scorpioupdate");

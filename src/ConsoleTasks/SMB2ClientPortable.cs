@@ -16,9 +16,8 @@ namespace consoletasks
 
         public static bool IsFile(this FileDirectoryInformation info)
         {
-            // Counts as a file only when the Archive attribute is set, so a non-directory entry
-            // without it is neither folder nor file.
-            return !info.FileAttributes.HasFlag(SMBLibrary.FileAttributes.Directory) && info.FileAttributes.HasFlag(SMBLibrary.FileAttributes.Archive);
+            // Every entry that is not a directory is a file, whatever its Archive attribute.
+            return !info.FileAttributes.HasFlag(SMBLibrary.FileAttributes.Directory);
         }
 
         public static SMB2Client CreateClient(Dictionary<string, string> pairs)
@@ -41,6 +40,7 @@ namespace consoletasks
                 {
                     return client;
                 }
+                client.Disconnect();
             }
             return null;
         }
@@ -59,11 +59,11 @@ namespace consoletasks
                 if (status == NTStatus.STATUS_SUCCESS)
                 {
                     fileStore.QueryDirectory(out var files, handle, "*", FileInformationClass.FileDirectoryInformation);
-                    // When the listing is empty or the open fails, the result is (null, null) even
-                    // though the tree is connected.
+                    fileStore.CloseFile(handle);
+                    // When the listing is empty or the open fails, the result is (null, null) and
+                    // the tree is disconnected.
                     if (files.IsNotEmptyItems())
                     {
-                        fileStore.CloseFile(handle);
                         // Drops the "." and ".." entries so callers see only real children.
                         return (files.OfType<FileDirectoryInformation>()
                             .Where(c => c.FileName !=
@@ -72,6 +72,7 @@ namespace consoletasks
                     }
                 }
             }
+            fileStore?.Disconnect();
             return (null, null);
         }
     }

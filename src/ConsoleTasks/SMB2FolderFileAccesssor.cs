@@ -74,6 +74,8 @@ public class SMB2FolderFileAccesssor : IFolderFileAccesssor
     public async Task<IReadOnlyList<IMediaFileItem>?> GetMediaFileItemsAsync()
     {
         EnsureClient();
+        // A failed connect or login leaves no client, and the listing fails.
+        if (Client == null) return null;
         if (TreeConnectPath.IsNotEmptyItems())
         {
             return await Task.Factory.StartNew(() =>
@@ -102,6 +104,7 @@ public class SMB2FolderFileAccesssor : IFolderFileAccesssor
     public async Task<IReadOnlyList<IMediaFolderItem>?> GetMediaFolderItemsAsync()
     {
         EnsureClient();
+        if (Client == null) return null;
         return await Task.Factory.StartNew(() =>
         {
             if (TreeConnectPath.IsEmptyItems())
@@ -113,6 +116,8 @@ public class SMB2FolderFileAccesssor : IFolderFileAccesssor
             else
             {
                 var result = SMB2ClientPortable.GetFiles(Client, TreeConnectPath, _currentPath);
+                // The folders keep only the client, so the tree connection of this listing is closed.
+                result.Item2?.Disconnect();
                 if (result.Item1.IsNotEmptyItems())
                     return result.Item1.Where(c => SMB2ClientPortable.IsFolder(c)).Select(c => new SMB2FolderFileAccesssor(pairs) { TreeConnectPath = TreeConnectPath, Client = Client, Path = (Path ?? []).Concat(c.FileName.AsIEnumerableEX()).ToArray() }).ToArray();
             }

@@ -73,7 +73,7 @@ static class SyncGoCloud
             if (link.IsEmptyItems()) continue;
             file!.Entries.First().Uri = link;
 
-            var settings = (await $"http://{Consts.MFuncHostName}/api/getgroup?id={rid}".GetUrlStringAsync()).FromJSONObject<SetttingsGroup>()?.RuntimeSettings ?? new();
+            var settings = (await $"https://{Consts.MFuncHostName}/api/getgroup?id={rid}".GetUrlStringAsync()).FromJSONObject<SetttingsGroup>()?.RuntimeSettings ?? new();
             ODriveAccount? account = settings.GetStringValueByKey("RuntimeType") is "ONEDRIVE" or "ONEDRIVEB"
                 ? new() { ClientId = settings["ClientId"], Password = settings["ClientSecret"], RToken = settings.GetStringValueByKey("refresh_token") ?? settings["RefreshToken"] }
                 : null;

@@ -157,7 +157,7 @@ class SyncGoCloudTask : ITask
 
             // Opening the stream fills ResponseHeaders, so the length and disposition can be read
             // before downloading.
-            wc.OpenRead($"{gourceUrl}");
+            wc.OpenRead($"{gourceUrl}").Dispose();
             contentLength = Convert.ToInt64(wc.ResponseHeaders["Content-Length"]);
 
             var resposneHeaders = wc.ResponseHeaders["Content-Disposition"];

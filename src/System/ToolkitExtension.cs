@@ -7,9 +7,8 @@ public static class ToolkitExtension
 	public static string GetEnvInCaseInsensitive(this string name)
 	{
 		var cname = name.ToLower();
-		// Machine is checked before user and process, so a machine value wins even when the
-		// process overrides it.
-		foreach (var target in new[] { EnvironmentVariableTarget.Machine, EnvironmentVariableTarget.User, EnvironmentVariableTarget.Process })
+		// Process is checked before user and machine, so a value the process sets overrides the others.
+		foreach (var target in new[] { EnvironmentVariableTarget.Process, EnvironmentVariableTarget.User, EnvironmentVariableTarget.Machine })
 		{
 			var ienum = Environment.GetEnvironmentVariables(target);
 			var dict = new Dictionary<string, string>();

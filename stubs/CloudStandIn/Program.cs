@@ -98,7 +98,7 @@ app.Run(async ctx =>
     var host = (items?.TryGetValue("host", out var h) == true ? (string)h! : ctx.Request.Host.Host).ToLowerInvariant();
     var port = items?.TryGetValue("port", out var p) == true ? (int)p! : ctx.Request.Host.Port ?? 80;
     var path = ctx.Request.Path.Value ?? "/";
-    calls.Enqueue($"{ctx.Request.Method} {host}{path}{ctx.Request.QueryString}");
+    calls.Enqueue($"{ctx.Request.Method} {ctx.Request.Scheme}://{host}{path}{ctx.Request.QueryString}");
     await (await Route(ctx, host, port, path)).ExecuteAsync(ctx);
 });
 await app.StartAsync();

@@ -36,6 +36,8 @@ namespace ConsoleTasks.Tests
         {
             var (code, output) = standIn.Run(task, timeoutSeconds: 300);
             Assert.True(code == 0, output);
+            // the runtime config, with its secrets, is fetched over https only
+            Assert.DoesNotContain(standIn.State()["calls"]!.AsArray(), c => ((string)c!).StartsWith("GET http://mfunc.mediahub.example/api/getgroup"));
         }
     }
 
@@ -117,15 +119,21 @@ namespace ConsoleTasks.Tests
             var files = Files("tt5200001", ("Show.S01E02.720p.mkv", 300), ("Show.S01E02.mp4", 100)).Concat(Files("tt5200002", ("Making.Of.mkv", 50))).ToArray();
             standIn.Write("watch/files.json", files);
             standIn.Write("tsv/ixrevik_utils_mediatvseriesbackup_all/0.json", files);
-            standIn.Write("status/episodes.json", new object[]
+            var rows = new object[]
             {
                 new { IMDbID = "tt5200001", Season = 1, Episode = 2, Fullfilled = true, FileNames = new[] { "Show.S01E02.720p.mkv", "Show.S01E02.mp4" } },
-                new { IMDbID = "tt5200001", Season = 1, Episode = 1, Fullfilled = true, FileNames = new[] { "Show.S01E01.mp4" }, RuntimeConfigID = Partner },
                 new { IMDbID = "tt5200002", Season = 0, Episode = 0, Fullfilled = true, FileNames = new[] { "Making.Of.mkv" } },
-            });
+                new { IMDbID = "tt5200001", Season = 1, Episode = 1, Fullfilled = true, FileNames = new[] { "Show.S01E01.mp4" }, RuntimeConfigID = Partner },
+            };
+            standIn.Write("status/episodes.json", rows);
             Run("BackupTVSeriesTask");
             Assert.Equal(["downloads/Show.S01E02.mp4"], Copied("oneDrive", "b5-tv"));
             Assert.Equal([$"{{\"RuntimeConfigID\":\"{Rid}\"}}"], Queued());
+
+            // a target holding none of the titles is answered with null: the episode is pending again, and its cache mark skips it
+            standIn.Write("status/episodes.json", rows[..2]);
+            Run("BackupTVSeriesTask");
+            Assert.Single(Copied("oneDrive", "b5-tv"));
         }
 
         [Fact]

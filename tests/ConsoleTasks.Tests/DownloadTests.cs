@@ -54,6 +54,10 @@ namespace ConsoleTasks.Tests
             (code, output) = standIn.Run("PreCacheWordExplanationsTask", "learningLanguage=de&maxCacheCount=2", line => line == "}");
             Assert.Contains("\"maxCacheCount\": \"2\"", output);
             Assert.DoesNotContain("\"llm\"", output);
+
+            // the service is out of reach: the failed call is printed, then the task waits before the next one
+            (_, output) = standIn.Run("PreCacheWordExplanationsTask", timeoutSeconds: 5, httpsProxy: "http://127.0.0.1:1");
+            Assert.Single(output.Split('\n'), line => line.StartsWith("https://wordhub.example/"));
         }
     }
 }

@@ -50,7 +50,7 @@ namespace ConsoleTasks.Tests
             var state = standIn.State();
             Assert.Equal(["p6 b.mkv", "p6-a.mkv"], Strings(state["modules"]!["Profiles"]!["finderDeleted"]));
             Assert.Equal(["p6 b.mkv", "p6-a.mkv"], Strings(state["modules"]!["Profiles"]!["noProfileDeleted"]));
-            Assert.Contains("POST cloud.toolkit.example/api/cache?key=ConsoleTasks_DeleteMediaProfileBrokenTask&ttl=10800", Strings(state["calls"]));
+            Assert.Contains("POST https://cloud.toolkit.example/api/cache?key=ConsoleTasks_DeleteMediaProfileBrokenTask&ttl=10800", Strings(state["calls"]));
             Assert.Null(state["cache"]!["ConsoleTasks_DeleteMediaProfileBrokenTask"]);
             // the list as served afterwards is empty, so a second run deletes nothing
             Assert.DoesNotContain("Deleting Item", standIn.Run("DeleteMediaProfileBrokenTask").Output);

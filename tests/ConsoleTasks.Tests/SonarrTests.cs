@@ -119,7 +119,7 @@ namespace ConsoleTasks.Tests
             var added = series.Skip(1).Single()!;
             Assert.Equal(("tt0411008", 6, true), ((string)added["imdbId"]!, (int)added["qualityProfileId"]!, (bool)added["monitored"]!));
             var state = standIn.State();
-            Assert.Contains(state["calls"]!.AsArray(), c => ((string)c!).StartsWith("POST cloud.toolkit.example/api/cache?key=ConsoleTasks_SonarrTask"));
+            Assert.Contains(state["calls"]!.AsArray(), c => ((string)c!).StartsWith("POST https://cloud.toolkit.example/api/cache?key=ConsoleTasks_SonarrTask"));
             Assert.Empty(state["cache"]!.AsObject());
         }
 

@@ -59,13 +59,13 @@ namespace ConsoleTasks.Tests
 
         public JsonNode State() => JsonNode.Parse(direct.GetStringAsync("_standin/state").Result)!;
 
-        /// <summary>Runs a task; stops it once a printed line satisfies stopWhen.</summary>
-        public (int Code, string Output) Run(string task, string parameter = "", Func<string, bool>? stopWhen = null, int timeoutSeconds = 120)
+        /// <summary>Runs a task; stops it once a printed line satisfies stopWhen. httpsProxy replaces the stand-in's CONNECT port.</summary>
+        public (int Code, string Output) Run(string task, string parameter = "", Func<string, bool>? stopWhen = null, int timeoutSeconds = 120, string? httpsProxy = null)
         {
             var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
             foreach (var a in new[] { typeof(consoletasks.Program).Assembly.Location, task, parameter }) info.ArgumentList.Add(a);
             info.Environment["HTTP_PROXY"] = $"http://127.0.0.1:{httpPort}";
-            info.Environment["HTTPS_PROXY"] = $"http://127.0.0.1:{connectPort}";
+            info.Environment["HTTPS_PROXY"] = httpsProxy ?? $"http://127.0.0.1:{connectPort}";
             info.Environment["SSL_CERT_FILE"] = Path.Combine(Data, "ca.pem");
             info.Environment["NO_PROXY"] = "";
             info.Environment["LookupConnectionString"] = Sql("Lookup");

@@ -33,9 +33,9 @@ namespace consoletasks.tasks.CompiledJSONGraph
             }
 
             JObject amsarry = (await dalnefen.ScorpioPlayer.Core.Extension.GetUrlStringAsync($"https://files.media.example/dl/files/tsv/ixrevik_utils_getmediaindexvaluebyid_GetTVShowStatusAll/0.json")).FromJSONObject<JArray>().FirstOrDefault() as JObject;
-            // Reads the "JSON" property of the first array element; an empty array gives null here
-            // and the next line then throws.
-            string amstr = amsarry.Property("JSON").Value.ToString();
+            // Reads the "JSON" property of the first array element; an empty array, or an element
+            // without it, gives null and nothing more is pushed.
+            string amstr = amsarry?.Property("JSON")?.Value.ToString();
 
             if (amstr.IsNotEmptyItems())
             {
