@@ -39,7 +39,7 @@ internal class BackupDatabaseTaskBase : ITask
 {
     public string? Format { get; set; }
 
-    public string sqlserver { get; set; } =
+    public string SqlPackageUrl { get; set; } =
         "https://download.microsoft.com/download/c/4/4/c44fb3d0-8845-428f-be30-795f39b6834c/sqlpackage-win7-x64-en-US-15.0.5164.1.zip";
 
     public string DatabaseName { get; set; }
@@ -48,10 +48,10 @@ internal class BackupDatabaseTaskBase : ITask
 
     public string ConnectionString { get; set; }
 
-    public async Task RunAsync(string? a)
+    public async Task RunAsync(string? parameter)
     {
         // FileInfo is used only to take the archive file name from the end of the URL.
-        var sqlpackage = new FileInfo(sqlserver);
+        var sqlpackage = new FileInfo(SqlPackageUrl);
         var tempFolder = Path.GetTempPath();
         var subfolder = Path.GetFileNameWithoutExtension(sqlpackage.Name);
         var fileName = Path.Combine(tempFolder, sqlpackage.Name);
@@ -69,7 +69,7 @@ internal class BackupDatabaseTaskBase : ITask
             // runs reuse the extracted copy.
             if (!File.Exists(exepath))
             {
-                Utils.GetWebClient().DownloadFile(sqlserver, fileName);
+                Utils.GetWebClient().DownloadFile(SqlPackageUrl, fileName);
 
                 if (!Directory.Exists(folderName)) Directory.CreateDirectory(folderName);
 
@@ -78,12 +78,12 @@ internal class BackupDatabaseTaskBase : ITask
             }
         }
 
-        var backpac = Path.Combine(tempFolder, $"{DatabaseName}.{Format}");
+        var packageFile = Path.Combine(tempFolder, $"{DatabaseName}.{Format}");
         // Removes any leftover package so the tool writes a fresh file.
-        if (File.Exists(backpac)) File.Delete(backpac);
+        if (File.Exists(packageFile)) File.Delete(packageFile);
         {
             var startInfo = new System.Diagnostics.ProcessStartInfo(exepath) { UseShellExecute = false };
-            startInfo.ArgumentList.Add($"/TargetFile:{backpac}");
+            startInfo.ArgumentList.Add($"/TargetFile:{packageFile}");
             // dacpac uses Extract (schema), any other format uses Export (schema and data).
             startInfo.ArgumentList.Add(Format == "dacpac" ? "/Action:Extract" : "/Action:Export");
             startInfo.ArgumentList.Add($"/SourceConnectionString:{ConnectionString}");
@@ -97,13 +97,13 @@ internal class BackupDatabaseTaskBase : ITask
 
         await new FolderOneDriveUploaderTask
         {
-            SourceFolder = backpac,
+            SourceFolder = packageFile,
             SkipMediaIndex = true,
             TargetRuntimeConfigID = TargetRuntimeConfigID,
             TargetFolder = "Database/IXREVIK"
         }.RunAsync(null);
         // Deletes the local package after upload so temp space is not kept.
-        if (File.Exists(backpac)) File.Delete(backpac);
+        if (File.Exists(packageFile)) File.Delete(packageFile);
     }
 }
 
@@ -115,7 +115,7 @@ internal class UploadArtifactTaskBase : ITask
 
     public bool SkipMediaIndex { get; set; }
 
-    public async Task RunAsync(string a)
+    public async Task RunAsync(string parameter)
     {
         await new FolderOneDriveUploaderTask()
         {
@@ -124,7 +124,6 @@ internal class UploadArtifactTaskBase : ITask
             TargetFolder = TargetFolder,
             TargetRuntimeConfigID = TargetRuntimeConfigID,
         }.RunAsync(null);
-        return;
     }
 
 
@@ -141,7 +140,7 @@ internal class UploadYoutubeChannelVideoTask : ITask
     public string ArtifactFolder { get; set; }
     public string TargetRuntimeConfigID { get; set; }
 
-    public async Task RunAsync(string a)
+    public async Task RunAsync(string parameter)
     {
         await new UploadArtifactTaskBase()
         {
@@ -150,7 +149,6 @@ internal class UploadYoutubeChannelVideoTask : ITask
             ArtifactFolder = ArtifactFolder,
             TargetRuntimeConfigID = TargetRuntimeConfigID,
         }.RunAsync(null);
-        return;
     }
 }
 
@@ -168,7 +166,6 @@ internal class UploadArtifactTask : ITask
             TargetRuntimeConfigID = parameter.Split(',').First(),
             SkipMediaIndex = true
         }.RunAsync(null);
-        return;
     }
 }
 

@@ -32,10 +32,10 @@ class BackupMoviesBaseTask : ITask
 
         // The runtime type decides the upload path; an unknown type leaves both account and
         // googleDrive unset and the run throws.
-        var d = await ("https://" + Consts.MFuncHostName + "/api/getgroup?id=" + TargetRuntimeConfigID).GetUrlStringAsync();
-        if (d.IsNotEmptyItems())
+        var group = await ("https://" + Consts.MFuncHostName + "/api/getgroup?id=" + TargetRuntimeConfigID).GetUrlStringAsync();
+        if (group.IsNotEmptyItems())
         {
-            var runtimeConfig = d.FromJSONObject<SetttingsGroup>();
+            var runtimeConfig = group.FromJSONObject<SetttingsGroup>();
             var runtimeType = runtimeConfig.RuntimeSettings["RuntimeType"];
 
             if (runtimeType == "ONEDRIVE")
@@ -70,10 +70,10 @@ class BackupMoviesBaseTask : ITask
 
             if (runtimeType == "KEYVAULT")
             {
-                var keyvlaue = runtimeConfig.RuntimeSettings.GetStringValueByKey("Note");
+                var note = runtimeConfig.RuntimeSettings.GetStringValueByKey("Note");
                 // Google targets carry no account; the flag alone routes the upload through the
                 // runtime config ID.
-                if (keyvlaue.IsNotEmptyItems() && keyvlaue.StartsWith("Google.Apis"))
+                if (note.IsNotEmptyItems() && note.StartsWith("Google.Apis"))
                 {
                     googleDrive = true;
                 }
@@ -102,17 +102,12 @@ class BackupMoviesBaseTask : ITask
 
         var imdbids = backupTVOrMovieFiles.Select(c => c.IMDbID).Distinct().ToArray();
 
-        IMDbIDMovieStatus[] targets = new IMDbIDMovieStatus[0];
-
         // The first call lists titles available in the source; the second, scoped to the target,
         // lists those it already has.
-        var rp = await Utils.GetMoviesStatus($"http://{Consts.SPIMDbHostName}/api/AAA/GetMoviesStatus?onlyReturnsFullfilled=true", imdbids);
-        var sources = rp;
+        var sources = await Utils.GetMoviesStatus($"http://{Consts.SPIMDbHostName}/api/AAA/GetMoviesStatus?onlyReturnsFullfilled=true", imdbids);
 
-        rp = await Utils.GetMoviesStatus($"http://{Consts.SPIMDbHostName}/api/AAA/GetMoviesStatus?onlyReturnsFullfilled=true&runtimeConfigId={TargetUserID ?? TargetRuntimeConfigID}", imdbids);
-        targets = rp;
         // A null target list means nothing is present yet, so every source title becomes pending.
-        targets = targets ?? new IMDbIDMovieStatus[] { };
+        var targets = await Utils.GetMoviesStatus($"http://{Consts.SPIMDbHostName}/api/AAA/GetMoviesStatus?onlyReturnsFullfilled=true&runtimeConfigId={TargetUserID ?? TargetRuntimeConfigID}", imdbids) ?? new IMDbIDMovieStatus[] { };
 
         if (sources.IsNotEmptyItems())
         {

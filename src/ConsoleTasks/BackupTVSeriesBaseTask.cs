@@ -22,10 +22,10 @@ class BackupTVSeriesBaseTask : ITask
     {
         dalnefen.ScorpioPlayer.Core.ConsoleTasks.ODriveAccount account = null;
 
-        var d = await ("https://" + Consts.MFuncHostName + "/api/getgroup?id=" + TargetRuntimeConfigID).GetUrlStringAsync();
-        if (d.IsNotEmptyItems())
+        var group = await ("https://" + Consts.MFuncHostName + "/api/getgroup?id=" + TargetRuntimeConfigID).GetUrlStringAsync();
+        if (group.IsNotEmptyItems())
         {
-            var runtimeConfig = d.FromJSONObject<SetttingsGroup>();
+            var runtimeConfig = group.FromJSONObject<SetttingsGroup>();
             var runtimeType = runtimeConfig.RuntimeSettings["RuntimeType"];
 
             if (runtimeType == "ONEDRIVE")
@@ -78,7 +78,7 @@ class BackupTVSeriesBaseTask : ITask
         Utils.Log($"Got {nameof(BackupTVFiles)}: {backupTVFiles.Length}");
         // Files whose names do not parse into a season and episode, or lack an IMDb ID, are
         // dropped before the status lookups.
-        var stuff = backupTVFiles.Select(c =>
+        var episodes = backupTVFiles.Select(c =>
         {
             var tv = new IMDbIDEpisodeStatus
             {
@@ -96,16 +96,12 @@ class BackupTVSeriesBaseTask : ITask
             return null;
         }).Where(c => c != null).Where(c => c.IMDbID.IsNotEmptyItems())
             .ToArray();
-        var imdbids = stuff.Select(c => c.IMDbID).Distinct().ToArray();
+        var imdbids = episodes.Select(c => c.IMDbID).Distinct().ToArray();
 
-        IMDbIDEpisodeStatus[] targets = new IMDbIDEpisodeStatus[0];
+        var sources = await Utils.GetTVShowStatus($"http://{Consts.SPIMDbHostName}/api/AAA/GetTVShowStatus?onlyReturnsFullfilled=true", imdbids);
 
-        var rp = await Utils.GetTVShowStatus($"http://{Consts.SPIMDbHostName}/api/AAA/GetTVShowStatus?onlyReturnsFullfilled=true", imdbids);
-        var sources = rp;
-
-        rp = await Utils.GetTVShowStatus($"http://{Consts.SPIMDbHostName}/api/AAA/GetTVShowStatus?onlyReturnsFullfilled=true&runtimeConfigId={TargetUserID ?? TargetRuntimeConfigID}", imdbids);
         // A null target list means nothing is present yet, so every source episode becomes pending.
-        targets = rp ?? new IMDbIDEpisodeStatus[] { };
+        var targets = await Utils.GetTVShowStatus($"http://{Consts.SPIMDbHostName}/api/AAA/GetTVShowStatus?onlyReturnsFullfilled=true&runtimeConfigId={TargetUserID ?? TargetRuntimeConfigID}", imdbids) ?? new IMDbIDEpisodeStatus[] { };
 
         if (sources.IsNotEmptyItems())
         {

@@ -6,7 +6,7 @@ namespace consoletasks;
 public class BlobUpdater : IProgress<long>
 {
     readonly long _size;
-    long _lastSize;
+    long _lastProgress;
     public BlobUpdater(long size)
     {
         _size = size;
@@ -24,9 +24,9 @@ public class BlobUpdater : IProgress<long>
         // Example: 512 of 2048 bytes gives 25.
         long progress = (long)((double)value / _size * 100);
 
-        if (_lastSize != progress)
+        if (_lastProgress != progress)
         {
-            _lastSize = progress;
+            _lastProgress = progress;
 
             Utils.Log($"{value} / {_size}");
 

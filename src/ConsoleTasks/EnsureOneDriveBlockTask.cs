@@ -38,19 +38,18 @@ internal class EnsureOneDriveBlockTask : ITask
                 {
                     Directory.CreateDirectory(tempDir);
                 }
-                string filePath = tempDir;
                 // The reference copy is downloaded again on each run and written to the temp
                 // folder so that it can be uploaded to drives that lack it.
                 using var http = new HttpClient();
                 var demoFile = await http.GetByteArrayAsync("https://fs.media.example/dl/files/" + _demoFile);
-                var mediaFile = Path.Combine(filePath, _demoFile);
+                var mediaFile = Path.Combine(tempDir, _demoFile);
 
                 File.WriteAllBytes(mediaFile, demoFile);
                 // The parameter is Base64-encoded JSON holding the drive account settings.
-                var jsonGetGroup = parameter.FromBase64();
+                var accountsJson = parameter.FromBase64();
                 Utils.CustomRealTimeMessageEnabled = true;
                 var driveAccountService = new DriveAccountService();
-                var oneDriveAuth = jsonGetGroup.FromJSONObject<O20SyncStruct>();
+                var oneDriveAuth = accountsJson.FromJSONObject<O20SyncStruct>();
                 await driveAccountService.InitAllAsync(oneDriveAuth, true);
                 // Fingerprint of the reference bytes; each drive's copy must produce the same
                 // value.

@@ -18,45 +18,40 @@ internal class FolderGoogleDriveUploaderTask : ITask
 
     public async Task RunAsync(string parameter)
     {
-        var debugKey = string.Empty;
         // A fresh GUID is always appended, so the key is never already set and the lock never
         // stops a second instance.
-        debugKey = Guid.NewGuid().ToString();
+        var debugKey = Guid.NewGuid().ToString();
         var lockKey = "ConsoleTasks_FolderGoogleDriveUploaderTask" + debugKey;
         if (await _cache.GetStringAsync(lockKey) == null)
         {
             try
             {
-                GoogleDriveAuth defaultAut = new GoogleDriveAuth();
+                GoogleDriveAuth defaultAuth = new GoogleDriveAuth();
 
                 if (TargetRuntimeConfigID.IsNotEmptyItems())
                 {
                     var jsonGetGroup = await $"https://{Consts.MFuncHostName}/api/getgroup?id={TargetRuntimeConfigID}".GetUrlStringAsync();
                     if (jsonGetGroup.IsNotEmptyItems())
                     {
-                        var setttingsGroup = jsonGetGroup.FromJSONObject<SetttingsGroup>();
+                        var settingsGroup = jsonGetGroup.FromJSONObject<SetttingsGroup>();
                         // The settings group keeps Drive credentials in general-purpose fields:
                         // UserName holds the folder ID, Password and Description hold Base64 JSON,
                         // and Note holds the token file name.
-                        defaultAut.FolderId = setttingsGroup.RuntimeSettings["UserName"];
-                        defaultAut.TokenFileJSON = setttingsGroup.RuntimeSettings["Password"].FromBase64();
-                        defaultAut.ProfileJSON = setttingsGroup.RuntimeSettings["Description"].FromBase64();
-                        defaultAut.TokenFileName = setttingsGroup.RuntimeSettings["Note"];
+                        defaultAuth.FolderId = settingsGroup.RuntimeSettings["UserName"];
+                        defaultAuth.TokenFileJSON = settingsGroup.RuntimeSettings["Password"].FromBase64();
+                        defaultAuth.ProfileJSON = settingsGroup.RuntimeSettings["Description"].FromBase64();
+                        defaultAuth.TokenFileName = settingsGroup.RuntimeSettings["Note"];
                     }
                 }
 
-                string sourceFolderFile = SourceFolderFile;
                 // A missing source file is skipped without error, yet the index run is still
                 // queued below.
-                if (File.Exists(sourceFolderFile))
+                if (File.Exists(SourceFolderFile))
                 {
-                    WriteLine("Got File: " + sourceFolderFile);
-                    GoogleDriveAuth googleDriveAuth = null;
-
-                    googleDriveAuth = defaultAut;
+                    WriteLine("Got File: " + SourceFolderFile);
 
                     // Without a TargetRuntimeConfigID every credential field stays null.
-                    GoogleDriveAPIHelper.UplaodFileOnDrive(sourceFolderFile, googleDriveAuth.FolderId, googleDriveAuth.ProfileJSON, googleDriveAuth.TokenFileJSON, googleDriveAuth.TokenFileName);
+                    GoogleDriveAPIHelper.UplaodFileOnDrive(SourceFolderFile, defaultAuth.FolderId, defaultAuth.ProfileJSON, defaultAuth.TokenFileJSON, defaultAuth.TokenFileName);
                 }
 
                 // Indexing needs a target group ID and can be turned off with SkipMediaIndex.

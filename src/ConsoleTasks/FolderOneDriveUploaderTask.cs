@@ -26,9 +26,8 @@ class FolderOneDriveUploaderTask : ITask
     }
     public async Task RunAsync(string? parameter)
     {
-        var uid = string.Empty;
         // Generate a random GUID
-        uid = System.Guid.NewGuid().ToString();
+        var uid = System.Guid.NewGuid().ToString();
         // Check if a lock key exists in the cache
         var lockKey = "ConsoleTasks_FolderUploaderTask" + uid;
         // The key carries a fresh GUID on every run, so it differs each time and this check does
@@ -38,38 +37,38 @@ class FolderOneDriveUploaderTask : ITask
 
             try
             {
-                var daut = new FolderOneDriveUploaderTask.OneDriveAuth();
+                var auth = new OneDriveAuth();
                 // When no settings group ID is set, the parameter is read as base64-encoded JSON
                 // of OneDriveAuth, and only its Id is used from it.
                 if (TargetRuntimeConfigID.IsEmptyItems())
                 {
-                    var ot14 = parameter.FromBase64().FromJSONObject<FolderOneDriveUploaderTask.OneDriveAuth>();
-                    if (ot14.Id.IsNotEmptyItems() && TargetRuntimeConfigID.IsEmptyItems())
+                    var paramAuth = parameter.FromBase64().FromJSONObject<OneDriveAuth>();
+                    if (paramAuth.Id.IsNotEmptyItems() && TargetRuntimeConfigID.IsEmptyItems())
                     {
-                        TargetRuntimeConfigID = ot14.Id;
+                        TargetRuntimeConfigID = paramAuth.Id;
                     }
                 }
-                // Without a group ID, daut keeps null credentials and the Graph client below is
+                // Without a group ID, auth keeps null credentials and the Graph client below is
                 // built with those nulls.
                 if (TargetRuntimeConfigID.IsNotEmptyItems())
                 {
                     // The settings group must hold ClientId and ClientSecret; the dictionary
                     // indexer throws if either key is absent.
-                    var newgr = await ("https://" + Consts.MFuncHostName + "/api/getgroup?id=" + TargetRuntimeConfigID).GetUrlStringAsync();
-                    if (newgr.IsNotEmptyItems())
+                    var groupJson = await ("https://" + Consts.MFuncHostName + "/api/getgroup?id=" + TargetRuntimeConfigID).GetUrlStringAsync();
+                    if (groupJson.IsNotEmptyItems())
                     {
-                        var o14 = newgr.FromJSONObject<dalnefen.Toolkit14.SetttingsGroup>();
-                        daut.ClientId = o14.RuntimeSettings["ClientId"];
-                        daut.ClientSecret = o14.RuntimeSettings["ClientSecret"];
+                        var settingsGroup = groupJson.FromJSONObject<dalnefen.Toolkit14.SetttingsGroup>();
+                        auth.ClientId = settingsGroup.RuntimeSettings["ClientId"];
+                        auth.ClientSecret = settingsGroup.RuntimeSettings["ClientSecret"];
                         // The refresh token may be stored under either key spelling; if neither
                         // key exists the indexer throws.
-                        if (o14.RuntimeSettings.ContainsKey("RefreshToken"))
+                        if (settingsGroup.RuntimeSettings.ContainsKey("RefreshToken"))
                         {
-                            daut.RToken = o14.RuntimeSettings["RefreshToken"];
+                            auth.RToken = settingsGroup.RuntimeSettings["RefreshToken"];
                         }
                         else
                         {
-                            daut.RToken = o14.RuntimeSettings["refresh_token"];
+                            auth.RToken = settingsGroup.RuntimeSettings["refresh_token"];
                         }
 
                     }
@@ -83,11 +82,10 @@ class FolderOneDriveUploaderTask : ITask
                     WriteLine("Got File: " + filePath);
                     // The specified path is a file
                     // Upload the file to the target folder in the remote drive
-                    var da = daut;
-                    var client = GraphLib.GetGraphServiceClient(da.ClientId, da.ClientSecret, da.RToken);
+                    var client = GraphLib.GetGraphServiceClient(auth.ClientId, auth.ClientSecret, auth.RToken);
                     // This listing of the drive root is not used; it makes a Graph call before the
                     // upload starts.
-                    var discard = await client.Me.Drive.Root.Children.Request().GetAsync();
+                    _ = await client.Me.Drive.Root.Children.Request().GetAsync();
                     // Uses "Database/IXREVIK" only when TargetFolder has been set to null;
                     // otherwise the default is "downloads".
                     await GraphLib.UploadFileAsync(client, filePath, null, TargetFolder ?? "Database/IXREVIK");
@@ -98,9 +96,8 @@ class FolderOneDriveUploaderTask : ITask
                     WriteLine("Got Folder: " + filePath);
                     // The specified path is a directory
                     // Upload the folder and its contents to the remote drive
-                    var da = daut;
-                    var client = GraphLib.GetGraphServiceClient(da.ClientId, da.ClientSecret, da.RToken);
-                    var discard = await client.Me.Drive.Root.Children.Request().GetAsync();
+                    var client = GraphLib.GetGraphServiceClient(auth.ClientId, auth.ClientSecret, auth.RToken);
+                    _ = await client.Me.Drive.Root.Children.Request().GetAsync();
                     await GraphLib.UploadFolderAsync(client, filePath, TargetFolder);
                 }
                 else

@@ -53,14 +53,14 @@ class SyncGoCloudTask : ITask
         {
             // The three-hour expiry releases the slot if the process dies before the finally block
             // deletes it.
-            var lessOK = await this._cache.SetStringAsync(concurrentKey, concurrentKey, TimeSpan.FromHours(3));
+            await this._cache.SetStringAsync(concurrentKey, concurrentKey, TimeSpan.FromHours(3));
             Utils.Log("SCORPIOPLUS! v2022.11.01");
             Utils.Log(System.Reflection.Assembly.GetExecutingAssembly().Location);
             var localLocation = new FileInfo(System.Reflection.Assembly.GetExecutingAssembly().Location).Directory!.FullName;
             Utils.Log(localLocation);
             Utils.CustomRealTimeMessageEnabled = true;
             var wc = Utils.GetWebClient();
-            string? gourceUrl = null;
+            string? sourceUrl = null;
             string? filename = null;
             _ = new ApplicationInsights();
 
@@ -86,24 +86,22 @@ class SyncGoCloudTask : ITask
                 throw new ArgumentNullException("TheFile");
             }
 
-            var http = new HttpClient();
-
-            foreach (var bean in medias.Where(c => c.Size.IsNotEmptyItems() && c.Uri.IsNotEmptyItems()))
+            foreach (var media in medias.Where(c => c.Size.IsNotEmptyItems() && c.Uri.IsNotEmptyItems()))
             {
                 // A per-URI cooldown of six hours stops the same source from being retried, even
                 // after a failed or finished run, until it expires.
-                var cooldown = $"{cooldownKey}{bean.Uri.GetStringStableHashCode()}";
+                var cooldown = $"{cooldownKey}{media.Uri.GetStringStableHashCode()}";
 
                 if (await this._cache.GetStringAsync(cooldown) is not null) continue;
-                var ok = await this._cache.SetStringAsync(cooldown, "0", TimeSpan.FromHours(6));
+                await this._cache.SetStringAsync(cooldown, "0", TimeSpan.FromHours(6));
 
-                Utils.Log($"Tring: {bean.Uri} - {bean.Size}");
+                Utils.Log($"Tring: {media.Uri} - {media.Size}");
 
                 // With a file record each URI is taken directly and the loop continues, so the
                 // last valid entry wins; the CDN lookup below runs only without a record.
                 if (this.TheFile is not null)
                 {
-                    gourceUrl = bean.Uri;
+                    sourceUrl = media.Uri;
                     filename = this.TheFile.FileName;
 
                     Utils.Log($"filename: {filename}");
@@ -111,17 +109,16 @@ class SyncGoCloudTask : ITask
                     continue;
                 }
 
-                var searchLink = await CDNLoader.GetCDNLinkAsync(false, false, false, "", bean.Uri, "checksource");
+                var searchLink = await CDNLoader.GetCDNLinkAsync(false, false, false, "", media.Uri, "checksource");
                 if (searchLink.IsNotEmptyItems())
                 {
                     try
                     {
-                        var searchJson = $@"{searchLink}";
-                        var o = searchJson.FromJSONObject(new { Source = "", Link = "" });
-                        if (o.Link.IsNotEmptyItems() && o.Source == "x-onedrive-from")
+                        var checkSource = searchLink.FromJSONObject(new { Source = "", Link = "" });
+                        if (checkSource.Link.IsNotEmptyItems() && checkSource.Source == "x-onedrive-from")
                         {
-                            gourceUrl = o.Link;
-                            filename = $"{bean.Uri}";
+                            sourceUrl = checkSource.Link;
+                            filename = $"{media.Uri}";
                             Utils.Log($"filename: {filename}");
                             break;
                         }
@@ -130,10 +127,10 @@ class SyncGoCloudTask : ITask
                     {
                         // The failure index is keyed on URI plus size, and an entry is only
                         // written when none exists, so repeated failures keep the first record.
-                        var uriKey = $"IXREVIK_MediaVaultSizeIncorrect_{$"{bean.Uri}{bean.Size}".GetStringStableHashCode()}";
+                        var uriKey = $"IXREVIK_MediaVaultSizeIncorrect_{$"{media.Uri}{media.Size}".GetStringStableHashCode()}";
                         if ((await Utils.GetIndexAsync(uriKey)).IsEmptyItems())
                         {
-                            _ = await Utils.SaveIndexAsync(uriKey, bean.ToJSONString());
+                            _ = await Utils.SaveIndexAsync(uriKey, media.ToJSONString());
                         }
                         Utils.Log(ex.Message);
                     }
@@ -141,40 +138,40 @@ class SyncGoCloudTask : ITask
                 continue;
             }
 
-            if (filename.IsEmptyItems() || gourceUrl.IsEmptyItems())
+            if (filename.IsEmptyItems() || sourceUrl.IsEmptyItems())
             {
                 Utils.Log("completed empty...x");
                 return;
             }
 
-            Utils.Log($"{gourceUrl}");
+            Utils.Log($"{sourceUrl}");
             if (filename.IsEmptyItems())
             {
-                filename = new FileInfo(new Uri(gourceUrl!).LocalPath).Name;
+                filename = new FileInfo(new Uri(sourceUrl!).LocalPath).Name;
             }
 
-            long contentLength = new long();
+            long contentLength = 0;
 
             // Opening the stream fills ResponseHeaders, so the length and disposition can be read
             // before downloading.
-            wc.OpenRead($"{gourceUrl}").Dispose();
+            wc.OpenRead($"{sourceUrl}").Dispose();
             contentLength = Convert.ToInt64(wc.ResponseHeaders["Content-Length"]);
 
-            var resposneHeaders = wc.ResponseHeaders["Content-Disposition"];
-            if (resposneHeaders.IsNotEmptyItems())
+            var contentDisposition = wc.ResponseHeaders["Content-Disposition"];
+            if (contentDisposition.IsNotEmptyItems())
             {
                 var vanilla = false;
                 // An RFC 5987 filename*=UTF-8'' parameter is rewritten to a plain filename=
                 // parameter so ContentDisposition can parse it, then the percent-encoding is
                 // undone below.
-                if (resposneHeaders.Contains("*=UTF-8''"))
+                if (contentDisposition.Contains("*=UTF-8''"))
                 {
-                    resposneHeaders = resposneHeaders.Replace("*=UTF-8''", "=");
+                    contentDisposition = contentDisposition.Replace("*=UTF-8''", "=");
                     vanilla = true;
                 }
 
-                var dd = new System.Net.Mime.ContentDisposition(resposneHeaders);
-                filename = dd.FileName;
+                var disposition = new System.Net.Mime.ContentDisposition(contentDisposition);
+                filename = disposition.FileName;
                 if (vanilla) filename = Uri.UnescapeDataString(filename);
             }
 
@@ -192,11 +189,11 @@ class SyncGoCloudTask : ITask
 
             if (await this._cache.GetStringAsync(preLocalFile) is null)
             {
-                var cc = await this._cache.SetStringAsync(preLocalFile, "0", TimeSpan.FromMinutes(60));
+                var locked = await this._cache.SetStringAsync(preLocalFile, "0", TimeSpan.FromMinutes(60));
 
                 // The body runs only when the cache reports the set succeeded; otherwise the run
                 // ends without downloading or logging.
-                if (cc)
+                if (locked)
                 {
                     try
                     {
@@ -218,30 +215,30 @@ class SyncGoCloudTask : ITask
                         int previous = 0;
                         // Progress is logged only when the whole percentage changes, which keeps
                         // the log to about one line per percent.
-                        wc.DownloadProgressChanged += (object a, DownloadProgressChangedEventArgs b) =>
+                        wc.DownloadProgressChanged += (object sender, DownloadProgressChangedEventArgs e) =>
                         {
-                            int progressPercentage = b.ProgressPercentage;
+                            int progressPercentage = e.ProgressPercentage;
                             if (progressPercentage != previous)
                             {
                                 previous = progressPercentage;
                                 string progressText = $"{progressPercentage} %";
-                                Utils.Log($"{Humanizer.Bytes.ByteSize.FromBytes(b.BytesReceived).ToString("#.##")} / {Humanizer.Bytes.ByteSize.FromBytes(b.TotalBytesToReceive).ToString("#.##")} - {progressText}");
+                                Utils.Log($"{Humanizer.Bytes.ByteSize.FromBytes(e.BytesReceived).ToString("#.##")} / {Humanizer.Bytes.ByteSize.FromBytes(e.TotalBytesToReceive).ToString("#.##")} - {progressText}");
                             }
                         };
 
                         // The IMDb ID from the record is preferred; a name lookup from the local
                         // filename is used only when there is no ID.
-                        if (this.TheFile?.IMDbID is { } x)
+                        if (this.TheFile?.IMDbID is { } imdbId)
                         {
-                            var movie = await IMDbMather.GetMovieBasicAsync(null, x);
+                            var movie = await IMDbMather.GetMovieBasicAsync(null, imdbId);
                             if (movie is { })
                             {
                                 Utils.Log($"Got from TryScorpioSearchAsync: {movie.IMDbId} {movie.Title} {movie.Year}");
                             }
                         }
-                        else if (new FileInfo(path).Name is { } tt)
+                        else if (new FileInfo(path).Name is { } name)
                         {
-                            var movie = await IMDbMather.GetMovieBasicAsync(tt, null);
+                            var movie = await IMDbMather.GetMovieBasicAsync(name, null);
                             if (movie is { })
                             {
                                 Utils.Log($"Got from TryScorpioSearchAsync: {movie.IMDbId} {movie.Title} {movie.Year}");
@@ -249,7 +246,7 @@ class SyncGoCloudTask : ITask
                         }
 
                         Utils.Progress(0.3);
-                        await wc.DownloadFileTaskAsync($"{gourceUrl!}", path);
+                        await wc.DownloadFileTaskAsync($"{sourceUrl!}", path);
                         Utils.Progress(0.9);
                         Utils.Log("DownloadCompleted.");
 
@@ -282,11 +279,11 @@ class SyncGoCloudTask : ITask
 
                         // Blocks the thread for sixty seconds, counting down from 60 to 1, before
                         // marking the run uploaded.
-                        foreach (var dx in Enumerable.Range(1, 60).Reverse())
+                        foreach (var second in Enumerable.Range(1, 60).Reverse())
                         {
                             Thread.Sleep(1000);
 
-                            Utils.Log($"Counting down...: {dx}/{60}");
+                            Utils.Log($"Counting down...: {second}/{60}");
                         }
 
                         this.Uploaded = true;
@@ -302,7 +299,7 @@ class SyncGoCloudTask : ITask
                     {
                         // Releasing the locker here lets another run take the same filename once
                         // this one ends, whether it succeeded or threw.
-                        var se = await this._cache.DeleteAsync(preLocalFile);
+                        await this._cache.DeleteAsync(preLocalFile);
                     }
                 }
             }
@@ -314,7 +311,7 @@ class SyncGoCloudTask : ITask
         finally
         {
             // Always frees the concurrency slot, including on the early returns above.
-            var con = await this._cache.DeleteAsync(concurrentKey);
+            await this._cache.DeleteAsync(concurrentKey);
         }
     }
 
