@@ -11,13 +11,13 @@ namespace consoletasks
         private IGlobalCache _cache = new GCPGlobalCache();
         public async Task RunAsync(string parameter)
         {
-            string cacheKey = default;
+            string cacheKey = null;
             // The decoded parameter is "login password"; the first and last space-separated words
             // are used.
             var param = parameter.FromBase64();
             var email = await SPScraperService.SPIMDbService.TryGetPlayTorrioIMDbAccountAsync();
 
-            int index = default;
+            int index = 0;
                 
             if (email != null)
             {
@@ -29,27 +29,27 @@ namespace consoletasks
                     // block removes it however the run ends.
                     await _cache.SetStringAsync(cacheKey,"0", TimeSpan.FromMinutes(30));
 
-                    var s = new SPIMDbService();
-                    var session = await s.LogInAsync(param.Split(" ").First(), param.Split(" ").Last());
+                    var spimdb = new SPIMDbService();
+                    var session = await spimdb.LogInAsync(param.Split(" ").First(), param.Split(" ").Last());
 
                     if (session != null)
                     {
-                        var t = await Utils.GetIndexAsync("SMF_MoviesPlaylist");
-                        var x = await s.GetHomePageAsync(session!, 0, true, 1);
-                        foreach (var tt in t)
+                        var playlists = await Utils.GetIndexAsync("SMF_MoviesPlaylist");
+                        var homePage = await spimdb.GetHomePageAsync(session!, 0, true, 1);
+                        foreach (var playlist in playlists)
                         {
-                            var val = tt?.Value;
+                            var val = playlist?.Value;
                             if (val != null)
                             {
                                 var arr = val.Split(',');
                                 foreach (var imdbId in arr)
                                 {
-                                    var tr = await IMDbService.TryGetTitleRatingByIdAsync(imdbId);
+                                    var rating = await IMDbService.TryGetTitleRatingByIdAsync(imdbId);
                                     // Titles rated under 5, titles already on the watchlist, and
                                     // runs whose home page has no MyWatchlist entry are skipped.
-                                    var a = x.List.FirstOrDefault(c => c.Id == "MyWatchlist")?.Value;
+                                    var watchlist = homePage.List.FirstOrDefault(c => c.Id == "MyWatchlist")?.Value;
                                         
-                                    if (tr?.AverageRating < 5 || a == null || a.Contains(imdbId))
+                                    if (rating?.AverageRating < 5 || watchlist == null || watchlist.Contains(imdbId))
                                           continue;
                                         
                                     // The post-increment lets about 51 titles through before
@@ -61,7 +61,7 @@ namespace consoletasks
                                     // Progress is reported as a fraction of 50.
                                     Utils.Progress(index / 50d);
 
-                                    await s.AddWatchlistAsync(session!, 0, imdbId!);
+                                    await spimdb.AddWatchlistAsync(session!, 0, imdbId!);
                                             
                                 }
                                        

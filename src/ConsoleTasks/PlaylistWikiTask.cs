@@ -25,12 +25,12 @@ namespace consoletasks
         {
             // Under a debugger the key gets a fresh GUID suffix, so a debug session never collides
             // with, or blocks, a scheduled run holding the plain key.
-            var t = string.Empty;
+            var debugKey = string.Empty;
             if (Debugger.IsAttached)
             {
-                t = Guid.NewGuid().ToString();
+                debugKey = Guid.NewGuid().ToString();
             }
-            var runKey = "ConsoleTasks_" + nameof(PlaylistWikiTask) + t;
+            var runKey = "ConsoleTasks_" + nameof(PlaylistWikiTask) + debugKey;
             if (await _cache.GetStringAsync(runKey) == null)
             {
                 try
@@ -115,8 +115,7 @@ namespace consoletasks
 
                             if (table != null)
                             {
-                                var s = "tbody tr";
-                                var query = table.QuerySelectorAll(s);
+                                var query = table.QuerySelectorAll("tbody tr");
                                 // The lambda parameter c shadows the outer table index c; inside
                                 // it c is the row element.
                                 var items = query.Select(c =>
@@ -126,16 +125,16 @@ namespace consoletasks
                                     // and are dropped as null rather than stopping the table.
                                     try
                                     {
-                                        var tt = c.Children[item.TitleIndex].TextContent.Trim();
+                                        var title = c.Children[item.TitleIndex].TextContent.Trim();
                                         // Everything from the first "(" on is cut off, so "Title
                                         // (2019 film)" becomes "Title".
-                                        var parenthesisTT = tt.IndexOf("(");
-                                        if (parenthesisTT != -1)
+                                        var titleParenthesis = title.IndexOf("(");
+                                        if (titleParenthesis != -1)
                                         {
-                                            tt = tt.Substring(0, parenthesisTT).Trim();
+                                            title = title.Substring(0, titleParenthesis).Trim();
                                         }
 
-                                        if (tt.IsEmptyItems())
+                                        if (title.IsEmptyItems())
                                         {
                                             return null;
                                         }
@@ -164,7 +163,7 @@ namespace consoletasks
                                             }
                                         }
 
-                                        return new WikiMovieEntity() { Title = tt, Year = ParseYear(year), SortIndex = sortIndex };
+                                        return new WikiMovieEntity() { Title = title, Year = ParseYear(year), SortIndex = sortIndex };
                                     }
                                     catch (Exception)
                                     {
@@ -226,24 +225,24 @@ namespace consoletasks
                             }
                         }
 
-                        var x = movies.Where(c => c.IMDbID.IsNotEmptyItems()).Select(c => c.IMDbID).ToArray();
+                        var ids = movies.Where(c => c.IMDbID.IsNotEmptyItems()).Select(c => c.IMDbID).ToArray();
                         // The availability ping is not awaited, so its result and failures do not
                         // hold up or stop the playlist update.
-                        Extension.TestUrlAsync($"https://tracker.example/api/TrackAvailability?source=PlaylistWikiTask{item.Name.Replace(" ", "").Replace("-", "").Replace(".", "")}&status={x.IsNotEmptyItems()}&password=YOUR_PASSWORD");
+                        Extension.TestUrlAsync($"https://tracker.example/api/TrackAvailability?source=PlaylistWikiTask{item.Name.Replace(" ", "").Replace("-", "").Replace(".", "")}&status={ids.IsNotEmptyItems()}&password=YOUR_PASSWORD");
                         // An empty ID list leaves any stored playlist untouched, so a page that
                         // fails to parse does not wipe an existing playlist.
-                        if (x.Any())
+                        if (ids.Any())
                         {
                             // When the list has its own sort column the page order is kept as is,
                             // duplicates included; otherwise duplicates are removed and
                             // IMDbService decides the order.
                             if (item.SortIndex == null)
-                                x = await IMDbService.TrySortByAsync(x.Distinct().ToArray());
+                                ids = await IMDbService.TrySortByAsync(ids.Distinct().ToArray());
                             // The index name is prefix plus Name, so the two "Apple TV+ original"
                             // entries stay apart only because one is a series and the other is
                             // not.
                             var prefix = item.IsTVSeries == false ? "SMF_MoviesPlaylist_" : "SMF_SeriesPlaylist_";
-                            var newStr = string.Join(",", x);
+                            var newStr = string.Join(",", ids);
                             // A save happens only when the stored value's stable hash differs from
                             // the new comma-joined list, so an unchanged playlist is not
                             // rewritten. A missing stored index compares as null and is always

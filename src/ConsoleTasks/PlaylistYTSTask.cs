@@ -12,12 +12,12 @@ namespace consoletasks
 
         public async Task RunAsync(string parameter)
         {
-            string rand = string.Empty;
+            string debugKey = string.Empty;
             if (System.Diagnostics.Debugger.IsAttached)
             {
-                rand = Guid.NewGuid().ToString();
+                debugKey = Guid.NewGuid().ToString();
             }
-            string runKey = "ConsoleTasks_PlaylistYTSTask" + rand;
+            string runKey = "ConsoleTasks_PlaylistYTSTask" + debugKey;
             if (await this._cache.GetStringAsync(runKey) != null)
             {
                 return;
@@ -31,11 +31,11 @@ namespace consoletasks
                 await InitDBNamesAsync(connectionString);
 
                 SqlConnection db = new SqlConnection(connectionString);
-                YTSEntity[] entitys =
+                YTSEntity[] sites =
                 [
                     new YTSEntity() { Name= "YTS.mx", Uri = "https://yts.lu/browse-movies/0/all/all/0/featured/0/all", Pages = [1,2] },
                 ];
-                foreach (var item in entitys)
+                foreach (var item in sites)
                 {
                     if (item.Deleted)
                     {
@@ -46,30 +46,28 @@ namespace consoletasks
                     List<WikiMovieEntity> entities = new List<WikiMovieEntity>();
                     foreach (var p in item.Pages)
                     {
-                        var address = $"{item.Uri}";
+                        var address = item.Uri;
                         if (p == 2)
                             address = $"{item.Uri}?page={p}";
                         var document = await AngleSharp.BrowsingContext.New(config).OpenAsync(address);
 
-                        var cellSelector = ".browse-movie-wrap";
-                        var cells = document.QuerySelectorAll(cellSelector);
+                        var cells = document.QuerySelectorAll(".browse-movie-wrap");
 
                         var items = cells.Select(c =>
                         {
                             try
                             {
-                                var result = c.QuerySelector(".browse-movie-title");
                                 string title = c.QuerySelector(".browse-movie-title").TextContent?.Trim();
-                                string? acl = c.QuerySelector(".browse-movie-year").TextContent?.Trim();
+                                string? year = c.QuerySelector(".browse-movie-year").TextContent?.Trim();
                                 if (title.Contains(']') && title.StartsWith('['))
                                 {
-                                    var d = title.IndexOf(']');
-                                    title = title.Substring(d + 2, title.Length - d - 2);
+                                    var bracket = title.IndexOf(']');
+                                    title = title.Substring(bracket + 2, title.Length - bracket - 2);
                                 }
                                 return new WikiMovieEntity()
                                 {
                                     Title = title,
-                                    Year = ParseYear(acl)
+                                    Year = ParseYear(year)
                                 };
                             }
                             catch (Exception)
@@ -88,10 +86,9 @@ namespace consoletasks
                         {
                             if (movie.Year >= 1970 && !movie.Title.IsEmptyItems())
                             {
-                                var ft = FindMovie(db, movie);
-                                if (ft is not null)
+                                var imdbid = FindMovie(db, movie);
+                                if (imdbid is not null)
                                 {
-                                    var imdbid = ft!;
                                     if (imdbid.IsNotEmptyItems())
                                     {
                                         movie.IMDbID = imdbid;
@@ -123,7 +120,6 @@ namespace consoletasks
                     {
                         await Utils.SaveIndexAsync($"SMF_MoviesPlaylist_{item.Name}", string.Join(",", ids));
 
-                        IGlobalCache _cache = new GCPGlobalCache();
                         var hashCode = string.Join(",", ids).GetStringStableHashCode().ToString();
                         var key = $"HashOfCodeMoviesPlaylist_{item.Name}";
                         if (await _cache.GetStringAsync(key) != hashCode)

@@ -9,14 +9,14 @@ namespace consoletasks
             var service = new SonarrService();
             var profiles = await service.GetAllProfileAsync();
 
-            string item = "tt0411008";
+            string imdbId = "tt0411008";
 
-            var movieBasic = await Utils.GetBasic(item);
+            var movieBasic = await Utils.GetBasic(imdbId);
 
-            var search = await service.SearchAsync(movieBasic!.Title, item);
+            var search = await service.SearchAsync(movieBasic!.Title, imdbId);
             if (search is not null)
             {
-                Utils.Log($"sonarr SearchAsync: {movieBasic!.Title} - {item}");
+                Utils.Log($"sonarr SearchAsync: {movieBasic!.Title} - {imdbId}");
                 search.profileId = profiles.FirstOrDefault()!.Id;
                 await service.AddToWatchlistAsync(search!);
             }

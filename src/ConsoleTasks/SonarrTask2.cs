@@ -14,12 +14,7 @@ namespace consoletasks
 
         public async Task RunAsync(string parameter)
         {
-            var dt = DateTime.Now.AddYears(-1);
-            var year = dt.Year;
             var conn = new SqlConnection(connectionString);
-
-            TimeSpan cacheTimeoutDown = TimeSpan.FromSeconds(360);
-            var cacheTick = cacheTimeoutDown.TotalSeconds;
 
             var suffix = string.Empty;
             // Under a debugger the key gets a random suffix, so a debug session neither waits on
@@ -28,12 +23,12 @@ namespace consoletasks
             {
                 suffix = Guid.NewGuid().ToString();
             }
-            var gcacheKey = $"ConsoleTasks_SonarrTask" + suffix;
+            var lockKey = "ConsoleTasks_SonarrTask" + suffix;
 
 
             // A non-null value means another run holds the lock, so this run exits without
             // touching the lock or Sonarr.
-            if (await _cache.GetStringAsync(gcacheKey) != null)
+            if (await _cache.GetStringAsync(lockKey) != null)
             {
                 return;
             }
@@ -45,14 +40,14 @@ namespace consoletasks
 
                 // The lock is taken only after the profile lookup succeeds; it expires after 30
                 // minutes, so a crashed run cannot block later runs forever.
-                await _cache.SetStringAsync(gcacheKey, "0", TimeSpan.FromMinutes(30));
+                await _cache.SetStringAsync(lockKey, "0", TimeSpan.FromMinutes(30));
 
                 //first do monitoring
 
                 //query wl
                 var sql = $@"select TOP 100 [tconst] FROM [{DbNameMap["title_basics_tsv_gz"]}].[dbo].[title_basics_tsv_gz] A
                              where (titleType = 'tvSeries' or titleType = 'tvMiniSeries') and  tconst COLLATE DATABASE_DEFAULT in (select P4 FROM [Lookup].[dbo].[KeyValues] where P1 = 'Watchlist')";
-                var wls = conn.Query<string>(sql).ToList();
+                var watchlist = conn.Query<string>(sql).ToList();
                 var allSeries = await service.GetAllAsync();
                 // Every series already in Sonarr is set to monitored before any new one is added,
                 // including series not on the watchlist.
@@ -62,7 +57,7 @@ namespace consoletasks
                 }
 
 
-                foreach (var imdbId in wls)
+                foreach (var imdbId in watchlist)
                 {
                     // Series already in Sonarr are matched by IMDb id and skipped, so reruns add
                     // nothing twice.
@@ -72,19 +67,19 @@ namespace consoletasks
                     }
 
 
-                    var r = await Utils.GetBasic(imdbId);
+                    var movieBasic = await Utils.GetBasic(imdbId);
 
-                    var result = await service.SearchAsync(r.Title, imdbId);
+                    var result = await service.SearchAsync(movieBasic.Title, imdbId);
 
                     if (result != null)
                     {
-                        Utils.Log($"sonarr SearchAsync: {r.Title} - {imdbId}");
+                        Utils.Log($"sonarr SearchAsync: {movieBasic.Title} - {imdbId}");
                         result.profileId = profile.Id;
                         await service.AddToWatchlistAsync(result);
                     }
                     else
                     {
-                        Utils.Log($"No result: {r.Title} - {r.Year}");
+                        Utils.Log($"No result: {movieBasic.Title} - {movieBasic.Year}");
 
                     }
 
@@ -96,7 +91,7 @@ namespace consoletasks
             {
                 // Runs even when adding fails, so the next scheduled run is not blocked until the
                 // lock expires.
-                await _cache.DeleteAsync(gcacheKey);
+                await _cache.DeleteAsync(lockKey);
 
             }
         }

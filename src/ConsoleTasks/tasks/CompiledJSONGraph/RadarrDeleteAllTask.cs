@@ -15,9 +15,9 @@ namespace consoletasks.tasks.CompiledJSONGraph
         {
             var service=new dalnefen.Toolkit14.Sonarr.RadarrService("home.media.example", "YOUR_RADARR_API_KEY", 7879);
 
-            var ss = await service.GetAllMoviesAsync();
+            var movies = await service.GetAllMoviesAsync();
 
-            foreach (var item in ss)
+            foreach (var item in movies)
             {
                 var result = await service.DeleteAsync(item.Id);
 

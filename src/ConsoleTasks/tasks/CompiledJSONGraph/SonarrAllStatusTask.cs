@@ -32,14 +32,14 @@ namespace consoletasks.tasks.CompiledJSONGraph
                 Utils.Log(result.ToString());
             }
 
-            JObject amsarry = (await dalnefen.ScorpioPlayer.Core.Extension.GetUrlStringAsync($"https://files.media.example/dl/files/tsv/ixrevik_utils_getmediaindexvaluebyid_GetTVShowStatusAll/0.json")).FromJSONObject<JArray>().FirstOrDefault() as JObject;
+            JObject statusEntry = (await dalnefen.ScorpioPlayer.Core.Extension.GetUrlStringAsync($"https://files.media.example/dl/files/tsv/ixrevik_utils_getmediaindexvaluebyid_GetTVShowStatusAll/0.json")).FromJSONObject<JArray>().FirstOrDefault() as JObject;
             // Reads the "JSON" property of the first array element; an empty array, or an element
             // without it, gives null and nothing more is pushed.
-            string amstr = amsarry?.Property("JSON")?.Value.ToString();
+            string statusJson = statusEntry?.Property("JSON")?.Value.ToString();
 
-            if (amstr.IsNotEmptyItems())
+            if (statusJson.IsNotEmptyItems())
             {
-                var items = amstr.FromJSONObject<IMDbTVSeriesAvailibilityDTO[]>();
+                var items = statusJson.FromJSONObject<IMDbTVSeriesAvailibilityDTO[]>();
 
                 {
                     List<string> pendingimdbids = items.Select(c => c.IMDbID).ToList();
@@ -58,10 +58,10 @@ namespace consoletasks.tasks.CompiledJSONGraph
 
                     // Keeps availability items whose IMDb ID no tracked series has; nothing is
                     // pushed when every item is tracked.
-                    var items2 = items.Where(c => pendingimdbids.Contains(c.IMDbID) == false).ToArray();
-                    if (items2.IsNotEmptyItems())
+                    var notInYet = items.Where(c => pendingimdbids.Contains(c.IMDbID) == false).ToArray();
+                    if (notInYet.IsNotEmptyItems())
                     {
-                        bool result = await Utils.PushMediaIndex("SonarrNotInYetAll", "CompiledJSONGraph", items2.ToJSONString());
+                        bool result = await Utils.PushMediaIndex("SonarrNotInYetAll", "CompiledJSONGraph", notInYet.ToJSONString());
                         Utils.Log(result.ToString());
                     }
                 }

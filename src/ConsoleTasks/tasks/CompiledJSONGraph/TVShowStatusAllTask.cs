@@ -28,19 +28,19 @@ namespace consoletasks.tasks.CompiledJSONGraph
             // group and is never reported.
             var available = alltvseriesitems.Where(c => c.Available);
 
-            var acl = available.GroupBy(c => c.IMDbID)
+            var availabilities = available.GroupBy(c => c.IMDbID)
                 .Select(c => new IMDbTVSeriesAvailibility { IMDbID = c.Key, Fullfilled = c.Where(c => c.Fullfilled).ToArray(), NotAvailable = c.Where(c => c.Fullfilled == false).ToArray(), }).OrderByDescending(c => c.Progress).ThenBy(c => sortedlist.IndexOf(c.IMDbID)).Where(c => c.Progress != 1).ToArray();
 
             Utils.Log(Environment.NewLine);
 
-            var acldtos = acl.Select(c => new IMDbTVSeriesAvailibilityDTO(c)).ToArray();
+            var dtos = availabilities.Select(c => new IMDbTVSeriesAvailibilityDTO(c)).ToArray();
 
-            foreach (var dto in acldtos)
+            foreach (var dto in dtos)
             {
                 Utils.Log(dto.ToJSONString());
             }
 
-            string jsonstr = acldtos.ToJSONString();
+            string jsonstr = dtos.ToJSONString();
 
             bool result = await Utils.PushMediaIndex("GetTVShowStatusAll", "CompiledJSONGraph", jsonstr);
            
