@@ -27,14 +27,14 @@ public class DeleteMediaProfileBrokenTask : ITask
             try
             {
                 await _cache.SetStringAsync(lockKey, lockKey, TimeSpan.FromHours(3));
-                var remoteIndex1 = await "http://gcp.media.example/dl/files/tsv/ixrevik_utils_noprofile_empty/0.tsv".GetUrlStringAsync();
-                if (remoteIndex1.IsNotEmptyItems())
+                var remoteIndex = await "http://gcp.media.example/dl/files/tsv/ixrevik_utils_noprofile_empty/0.tsv".GetUrlStringAsync();
+                if (remoteIndex.IsNotEmptyItems())
                 {
                     var ai = new ApplicationInsights();
                     // The same TSV is re-read through an Application Insights externaldata query
                     // so that its columns map onto Model; only the first three columns are
                     // projected.
-                    Model[] remote2 = await ai.QueryAsync<Model>(
+                    Model[] items = await ai.QueryAsync<Model>(
                         $$"""
                         externaldata(c1: string, c2: string, c3: string, c4: string, c5: string, c6: string, c7: string, c8: string, c9: string, c10: string, c11: string, c12: string, c13: string)
                                                                               [
@@ -43,19 +43,19 @@ public class DeleteMediaProfileBrokenTask : ITask
                                                                               | project IMDbID=c1, Size=c2, FileName=c3
                         """
                         );
-                    Utils.Log("Items: " + remote2.Length);
+                    Utils.Log("Items: " + items.Length);
 
-                    foreach (var item in remote2)
+                    foreach (var item in items)
                     {
                         // A new HttpClient is created for each item, with a six-minute timeout
                         // because a delete may run long.
                         using var http = new HttpClient();
                         http.Timeout = TimeSpan.FromSeconds(360);
                         Utils.Log("Deleting Item: " + item.ToJSONString());
-                        using var deleteRespons = await http.DeleteAsync("https://" + Consts.MFuncHostName + "/api/users/any/api/finder/getregularlink?id=" + Uri.EscapeDataString(item.FileName));
+                        using var deleteResponse = await http.DeleteAsync("https://" + Consts.MFuncHostName + "/api/users/any/api/finder/getregularlink?id=" + Uri.EscapeDataString(item.FileName));
                         // The per-file delete URL is called whatever the API status; the two
                         // branches differ only in what they log.
-                        if (deleteRespons.IsSuccessStatusCode)
+                        if (deleteResponse.IsSuccessStatusCode)
                         {
                             // FileName is escaped here as in the API call above.
                             var delete = await ("http://gcp.media.example/dl/files/tsv/ixrevik_utils_noprofiledelete_" + Uri.EscapeDataString(item.FileName) + "/0.tsv").GetUrlStringAsync();

@@ -62,10 +62,10 @@ public class EnsureMediaProfileTask : ITask
                         // redirect endpoint, with ".mp4" appended again to the name.
                         if (item.FileName.StartsWith("tt") && item.FileName.EndsWith(".mp4"))
                         {
-                            string downloadLink2 = await $"http://gcp.media.example/cdn/Drive/tls/{item.FileName}.mp4?redirect=false&preferHighSpped=false".GetUrlStringAsync();
-                            if (downloadLink2.IsNotEmptyItems())
+                            string driveLink = await $"http://gcp.media.example/cdn/Drive/tls/{item.FileName}.mp4?redirect=false&preferHighSpped=false".GetUrlStringAsync();
+                            if (driveLink.IsNotEmptyItems())
                             {
-                                downloadLink = downloadLink2;
+                                downloadLink = driveLink;
                             }
                         }
 
@@ -78,9 +78,9 @@ public class EnsureMediaProfileTask : ITask
                             Utils.Log("========Got CDN Link ========");
                             Utils.Log("========Generate Media Profile ========");
 
-                            var mp = await dalnefen.Toolkit14.Utils.GenerateMediaProfileAsync(downloadLink, false);
+                            var mediaProfile = await dalnefen.Toolkit14.Utils.GenerateMediaProfileAsync(downloadLink, false);
 
-                            if (mp != null)
+                            if (mediaProfile != null)
                             {
                                 Utils.Log("========Got Media Profile ========");
                                 // Post-increment, so the loop stops after the 22nd profile is
@@ -106,7 +106,6 @@ public class EnsureMediaProfileTask : ITask
                         {
                             Utils.Log("========MediaVault CDN Link Empty========");
                         }
-                        downloadLink = null;
                     }
                 }
 

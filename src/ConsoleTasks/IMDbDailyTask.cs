@@ -29,7 +29,7 @@ namespace consoletasks
                 // Runs once per table, after that table finishes, so the remote name list picks up
                 // each rebuilt database.
                 using var http = new HttpClient();
-                using var _ = await http.GetAsync("http://spimdb.mediahub.example/api/Sync/UpdateDBNames");
+                using var _ = await http.GetAsync($"http://{Consts.SPIMDbHostName}/api/Sync/UpdateDBNames");
             }
         }
 

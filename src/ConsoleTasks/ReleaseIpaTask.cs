@@ -7,14 +7,14 @@ namespace consoletasks
 {
     internal class ReleaseIpaTask : ITask
     {
-        string? connectionString;
+        string? credentials;
         public async Task RunAsync(string parameter)
         {
-            connectionString = parameter.FromBase64();
-            await DistributeMovableServicesAsync(connectionString.Split(' ').First(), connectionString.Split(' ').Last());
+            credentials = parameter.FromBase64();
+            await DistributeMovableServicesAsync(credentials.Split(' ').First(), credentials.Split(' ').Last());
         }
 
-        public async Task DistributeMovableServicesAsync(string username, string passowrd)
+        public async Task DistributeMovableServicesAsync(string username, string password)
         {
             var hosts = new string[] { "buildmac.example" };
 
@@ -24,7 +24,7 @@ namespace consoletasks
                 try
                 {
                     Utils.Log(host);
-                    using SshClient sshClient = new SshClient(new ConnectionInfo(host, 22, username, new PasswordAuthenticationMethod(username, passowrd)));
+                    using SshClient sshClient = new SshClient(new ConnectionInfo(host, 22, username, new PasswordAuthenticationMethod(username, password)));
                     sshClient.Connect();
                     var cmdtext = "cd /Users/builder/Documents/xcode/NextTrip && ./build_ipa.sh";
                     Console.WriteLine(sshClient.RunCommand(cmdtext).Result);

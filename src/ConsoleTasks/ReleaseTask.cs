@@ -8,14 +8,14 @@ namespace consoletasks
 {
     internal class ReleaseTask : ITask
     {
-        string? connectionString;
+        string? credentials;
         public async Task RunAsync(string parameter)
         {
-            connectionString = parameter.FromBase64();
-            await DistributeMovableServicesAsync(connectionString.Split(' ').First(), connectionString.Split(' ').Last());
+            credentials = parameter.FromBase64();
+            await DistributeMovableServicesAsync(credentials.Split(' ').First(), credentials.Split(' ').Last());
         }
 
-        public async Task DistributeMovableServicesAsync(string username, string passowrd)
+        public async Task DistributeMovableServicesAsync(string username, string password)
         {
             var hosts = await HostManager.GetActiveHostsAsync(Capability.CombinedTasks);
             hosts = new string[] { "gcp5.player.example", "gcp6.player.example", "gcp8.player.example", "gcp9.player.example" };
@@ -26,7 +26,7 @@ namespace consoletasks
                 try
                 {
                     Utils.Log(host);
-                    using SshClient sshClient = new SshClient(new ConnectionInfo(host, 22, username, new PasswordAuthenticationMethod(username, passowrd)));
+                    using SshClient sshClient = new SshClient(new ConnectionInfo(host, 22, username, new PasswordAuthenticationMethod(username, password)));
                     sshClient.Connect();
                     sshClient.RunCommand("sudo wget -O /home/scorpioupdate https://gcp.player.example/scripts/update");
                     sshClient.RunCommand("sudo chmod +x /home/scorpioupdate");

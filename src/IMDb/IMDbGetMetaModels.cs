@@ -10,11 +10,11 @@ internal struct InfoFunc
 
     public SourceType SourceType { get; set; }
 
-    public int FiledCount
+    public int FieldCount
     {
         // Counts only fields read from the source; fields flagged GenerateField are excluded, so
         // three fields with one generated gives two.
-        get { return System.Linq.Enumerable.Count<FieldDesc>(Fields, c => !c.GenerateField); }
+        get { return Fields.Count(c => !c.GenerateField); }
     }
 
     public List<FieldDesc> Fields { get; set; }
